@@ -1,0 +1,12 @@
+using QuestPDF;
+
+namespace TorriBex
+{
+    public class TestQuestPdf
+    {
+        public static void Test()
+        {
+            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        }
+    }
+}
