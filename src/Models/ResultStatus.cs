@@ -1,0 +1,8 @@
+namespace TorriBex.Models;
+
+public enum ResultStatus
+{
+    Normal,
+    Low,
+    High
+}

@@ -1,0 +1,8 @@
+namespace TorriBex.Services;
+
+public enum AnalysisUpdateError
+{
+    InvalidJsonFormat,
+    PatientNotFound,
+    DatabaseError
+}
