@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.Imaging;
 using HelixToolkit.Wpf;
-using TorriBex.ViewModels;
 using TorriBex.Helpers;
 using Microsoft.Win32;
 using System.Text.Json;
@@ -573,43 +572,6 @@ namespace TorriBex.Views
             btnUpper.Background = upperOnly ? active : inactive;
             btnLower.Background = lowerOnly ? active : inactive;
             btnOcclusion.Background = occlusion ? active : inactive;
-        }
-
-        private Dictionary<string, string> ParseMtlFile(string mtlPath, string dir)
-        {
-            var mtlTextures = new Dictionary<string, string>();
-            string currentMtl = null;
-            foreach (string line in File.ReadAllLines(mtlPath))
-            {
-                string trimmed = line.Trim();
-                // The material name is the rest of the line after "newmtl ". A repeated name keeps
-                // any texture it already has.
-                if (trimmed.StartsWith("newmtl "))
-                {
-                    currentMtl = trimmed.Substring(7).Trim();
-                    if (!mtlTextures.ContainsKey(currentMtl))
-                        mtlTextures[currentMtl] = null;
-                }
-                else if (trimmed.StartsWith("map_Kd") || trimmed.StartsWith("map_kd"))
-                {
-                    if (currentMtl != null)
-                    {
-                        // The second space-separated token is used as the file name, so paths
-                        // containing spaces or option flags before the name are not read fully.
-                        string[] parts = trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        if (parts.Length >= 2)
-                        {
-                            // The texture path is resolved against the MTL folder through
-                            // SecurePathCombine and kept only if the file exists. Otherwise the
-                            // material stays null and is drawn with the shaded colour.
-                            string texPath = SecurityHelper.SecurePathCombine(dir, parts[1]);
-                            if (System.IO.File.Exists(texPath))
-                                mtlTextures[currentMtl] = texPath;
-                        }
-                    }
-                }
-            }
-            return mtlTextures;
         }
     }
 }

@@ -265,7 +265,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 
 	private void btnSaveToothLabels_Click(object sender, RoutedEventArgs e)
 	{
-		new AsyncRelayCommand(async delegate
+		new AsyncRelayCommand(async () =>
 		{
 			try
 			{
@@ -424,7 +424,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 
 	private void btnSaveMeasurements_Click(object sender, RoutedEventArgs e)
 	{
-		new AsyncRelayCommand(async delegate
+		new AsyncRelayCommand(async () =>
 		{
 			try
 			{

@@ -60,21 +60,6 @@ namespace TorriBex.Views {
             }
         }
 
-        // ── Inner data structures ──
-        private struct Vec3 { public float X, Y, Z; public Vec3(float x,float y,float z){X=x;Y=y;Z=z;} }
-        private struct Vec2 { public float X, Y; public Vec2(float x,float y){X=x;Y=y;} }
-
-        private class ParsedSubModel {
-            /// <summary>
-            /// Indices refer to positions in Verts; TexCoords is expected to line up with Verts one
-            /// per vertex.
-            /// </summary>
-            public List<Vec3>   Verts     { get; set; } = new();
-            public List<Vec2>   TexCoords { get; set; } = new();
-            public List<int>    Indices   { get; set; } = new();
-            public string       TexturePath { get; set; } = string.Empty;
-        }
-
         private enum JawType { Upper, Lower, Total }
 
         private class ToothLabelData {

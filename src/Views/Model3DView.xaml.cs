@@ -346,7 +346,7 @@ namespace TorriBex.Views
                         File.Exists(Path.ChangeExtension(f, ".mtl")) &&
                         (File.Exists(Path.ChangeExtension(f, ".jpg")) || File.Exists(Path.ChangeExtension(f, ".png")))) ?? files[0];
 
-                    var parts = ParseObjFile(bestFile);
+                    var parts = ObjParser.ParseObjFile(bestFile);
                     // A jaw whose file fails to parse (null) is dropped. The other jaws still
                     // load.
                     if (parts != null) list.Add((jawType, parts));
