@@ -39,6 +39,7 @@ namespace TorriBex.Services
             if (!_licenseSet)
             {
                 QuestPDF.Settings.License = LicenseType.Community;
+                QuestPDF.Settings.UseSystemFonts = true; // the reports ask for installed fonts (Arial)
                 _licenseSet = true;
             }
         }
@@ -273,13 +274,12 @@ namespace TorriBex.Services
                             });
 
                             var names = new[] { "Central (1)", "Lateral (2)", "Canine (3)", "1st Pre (4)", "2nd Pre (5)" };
-                            // The loop reads indices 0 to 4 of both width arrays, so each one must
-                            // hold at least five entries in central-to-second-premolar order.
+                            // The width arrays are indexed 1..5 (central to second premolar); index 0 is unused.
                             for (int i = 0; i < 5; i++)
                             {
                                 t.Cell().Text(names[i]);
-                                t.Cell().Text($"{r.Maxillary.RightWidthsByTooth[i]:F2}");
-                                t.Cell().Text($"{r.Maxillary.LeftWidthsByTooth[i]:F2}");
+                                t.Cell().Text($"{r.Maxillary.RightWidthsByTooth[i + 1]:F2}");
+                                t.Cell().Text($"{r.Maxillary.LeftWidthsByTooth[i + 1]:F2}");
                             }
                         });
 
@@ -327,8 +327,8 @@ namespace TorriBex.Services
                             for (int i = 0; i < 5; i++)
                             {
                                 t.Cell().Text(names[i]);
-                                t.Cell().Text($"{r.Mandibular.RightWidthsByTooth[i]:F2}");
-                                t.Cell().Text($"{r.Mandibular.LeftWidthsByTooth[i]:F2}");
+                                t.Cell().Text($"{r.Mandibular.RightWidthsByTooth[i + 1]:F2}");
+                                t.Cell().Text($"{r.Mandibular.LeftWidthsByTooth[i + 1]:F2}");
                             }
                         });
 

@@ -223,30 +223,30 @@ public sealed class ClinicalDiagnosticEngine
     private static string DiagnoseWits(double mm, string gender)
     {
         bool female = IsFemale(gender);
-        // The reference point is -1 mm for female and 0 mm for male. A value within ±1 mm of it is
-        // reported as normal.
-        double cutNormal = female ? -1.0 : 0.0;
+        // The reference point is 0 mm for female and -1 mm for male, as in CephCalculator. A value
+        // within ±1 mm of it is reported as normal.
+        double cutNormal = female ? 0.0 : -1.0;
 
         if (female)
         {
-            // The outer limits are checked before the normal band. For female, values from -3 to 1
-            // mm inclusive are never flagged abnormal. Only -2 to 0 is labelled normal, and the
+            // The outer limits are checked before the normal band. For female, values from -2 to 2
+            // mm inclusive are never flagged abnormal. Only -1 to 1 is labelled normal, and the
             // rest of that range is labelled mild.
-            if (mm > 1.0) return "Excessive positive Wits — Class II skeletal discrepancy";
-            if (mm < -3.0) return "Excessive negative Wits — Class III skeletal discrepancy";
+            if (mm > 2.0) return "Excessive positive Wits — Class II skeletal discrepancy";
+            if (mm < -2.0) return "Excessive negative Wits — Class III skeletal discrepancy";
             if (Math.Abs(mm - cutNormal) <= 1.0)
                 return $"Normal Wits appraisal for female (reference ≈ {cutNormal:F0} mm)";
-            // For example, a female value of 0.5 mm is 1.5 mm from -1, so it is mild positive but
+            // For example, a female value of 1.5 mm is 1.5 mm from 0, so it is mild positive but
             // not flagged abnormal.
             return mm > cutNormal
                 ? "Mild positive Wits — tendency toward Class II skeletal discrepancy"
                 : "Mild negative Wits — tendency toward Class III skeletal discrepancy";
         }
 
-        // For male, values from -2 to 2 mm inclusive are not flagged. -1 to 1 is labelled normal,
-        // and 1.5 is labelled mild positive.
-        if (mm > 2.0) return "Excessive positive Wits — Class II skeletal discrepancy";
-        if (mm < -2.0) return "Excessive negative Wits — Class III skeletal discrepancy";
+        // For male, values from -3 to 1 mm inclusive are not flagged. -2 to 0 is labelled normal,
+        // and 0.5 is labelled mild positive.
+        if (mm > 1.0) return "Excessive positive Wits — Class II skeletal discrepancy";
+        if (mm < -3.0) return "Excessive negative Wits — Class III skeletal discrepancy";
         if (Math.Abs(mm - cutNormal) <= 1.0)
             return $"Normal Wits appraisal for male (reference ≈ {cutNormal:F0} mm)";
         return mm > cutNormal
@@ -259,7 +259,7 @@ public sealed class ClinicalDiagnosticEngine
     /// the flag will disagree.
     /// </summary>
     private static bool IsWitsAbnormal(double mm, string gender) =>
-        IsFemale(gender) ? (mm > 1.0 || mm < -3.0) : (mm > 2.0 || mm < -2.0);
+        IsFemale(gender) ? (mm > 2.0 || mm < -2.0) : (mm > 1.0 || mm < -3.0);
 
     // ── Inner record ───────────────────────────────────────────────────────
     public record DiagnosticFinding(

@@ -435,7 +435,7 @@ public sealed class Model3DReportIntegrator
                 "Resolve via interproximal stripping without altering facial profile.");
         }
 
-        if (archDiscrepancy > -5.0 && archDiscrepancy < -4.5)
+        if (archDiscrepancy >= -5.0 && archDiscrepancy < -4.5)
         {
             return (
                 "Therapeutic Extraction",

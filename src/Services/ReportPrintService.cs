@@ -106,6 +106,7 @@ public static partial class ReportPrintService
     {
         // The QuestPDF license type must be set before a document is generated.
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Filter = "PDF Document (*.pdf)|*.pdf",

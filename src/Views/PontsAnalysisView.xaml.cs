@@ -367,7 +367,7 @@ namespace TorriBex.Views
             // e.g. ideal 40 and measured 44 give a scale of 44.
             maxVal = System.Math.Max(maxVal, System.Math.Max(_result.Maxillary.PremolarActual,
                                                              _result.Maxillary.MolarActual));
-            maxVal = System.Math.Max(maxVal, System.Math.Max(_result.Maxillary.MolarActual,
+            maxVal = System.Math.Max(maxVal, System.Math.Max(_result.Mandibular.PremolarActual,
                                                              _result.Mandibular.MolarActual));
 
             // The bar's parent grid gives the track width; 300 is used only when that parent is
