@@ -343,6 +343,16 @@ public static partial class ReportPrintService
             ApplyFlowDirectionLeftToRight(VisualTreeHelper.GetChild(root, i));
     }
 
+    private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(child); parent != null; parent = VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T match)
+                return match;
+        }
+        return null;
+    }
+
     private sealed partial class PrintElementState
     {
         private readonly FrameworkElement _element;

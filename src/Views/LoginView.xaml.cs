@@ -506,7 +506,7 @@ namespace TorriBex.Views
                         {
                             // This warning is shown only for a valid login with a valid licence,
                             // before the dashboard opens, and its text is always in Arabic.
-                            TorriBex.CustomMessageBox.Show("تنبيه: أنت تستخدم كلمة مرور افتراضية ضعيفة.\nيرجى تغييرها من الإعدادات فوراً.", "تحذير أمني", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            TorriBex.Views.CustomMessageBox.Show("تنبيه: أنت تستخدم كلمة مرور افتراضية ضعيفة.\nيرجى تغييرها من الإعدادات فوراً.", "تحذير أمني", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
 
                         // The session user and the current-user service are set before navigating,

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 using TorriBex.Helpers;
 using TorriBex.Models;
 using TorriBex.Services;
-using TorriBex.Services.Model3DReportIntegrator;
+using static TorriBex.Services.Model3DReportIntegrator;
 
 namespace TorriBex.Views;
 
