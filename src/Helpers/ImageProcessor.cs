@@ -860,9 +860,10 @@ public static class ImageProcessor
         int channels = 4;
         int stride = width * channels;
 
-        // The pixels are copied as four bytes each in B, G, R, A order.
+        // The pixels are copied as four bytes each in B, G, R, A order. Decoders hand over their
+        // own format (8-bit grey X-rays among them), so the source is converted to Bgra32 first.
         var inputData = new byte[height * stride];
-        source.CopyPixels(inputData, stride, 0);
+        new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0).CopyPixels(inputData, stride, 0);
 
         var grayPixels = new byte[width * height];
         for (int y = 0; y < height; y++)

@@ -98,6 +98,9 @@ namespace TorriBex.Views
                 case "btnSpaceAnalysis":
                     analysisContent.Content = new SpaceAnalysisView(modelFolder);
                     break;
+                case "btnMoyers":
+                    analysisContent.Content = new MoyersAnalysisView(modelFolder);
+                    break;
                 default:
                     analysisContent.Content = null;
                     break;
@@ -140,18 +143,13 @@ namespace TorriBex.Views
                 // The file is read on a worker thread so the UI stays responsive. Parsing and
                 // filling _cp resume on the calling context.
                 string json = await Task.Run(() => File.ReadAllText(path));
-                var pointsDict = JsonSerializer.Deserialize<Dictionary<string, double[]>>(json);
+                // Model3DView writes each point as {"X":..,"Y":..,"Z":..}.
+                var pointsDict = JsonSerializer.Deserialize<Dictionary<string, Point3D>>(json);
                 if (pointsDict == null || pointsDict.Count == 0)
                     return false;
 
                 foreach (var kvp in pointsDict)
-                {
-                    // Entries with fewer than three numbers are skipped, and any values past the
-                    // third are ignored, so a malformed point drops out instead of failing the
-                    // whole load.
-                    if (kvp.Value.Length >= 3)
-                        _cp[kvp.Key] = new Point3D(kvp.Value[0], kvp.Value[1], kvp.Value[2]);
-                }
+                    _cp[kvp.Key] = kvp.Value;
                 // Fewer than four usable points counts as no data, even when the file parsed. The
                 // same minimum gates the shared-point path above.
                 return _cp.Count >= 4;
@@ -540,8 +538,8 @@ namespace TorriBex.Views
                 string classR = Classify(apR_r, t);
                 string classL = Classify(apL_l, t);
 
-                var (fillR, maroonR) = GetClassColor(classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : "Class I");
-                var (fillL, maroonL) = GetClassColor(classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : "Class I");
+                var (fillR, maroonR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillL, maroonL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
 
                 // --- RIGHT CARD ---
                 txtRightTitle.Text = t.Get("analysis.right_side") + " (UR6–LR6)";
@@ -578,12 +576,12 @@ namespace TorriBex.Views
                 else
                     summary = t.Get("analysis.molar_asymmetric", classR.Split('(')[0].Trim(), classL.Split('(')[0].Trim());
 
-                // The Class II note takes precedence, so a II/III asymmetry gets only the Class II
-                // summary.
-                if (classR.Contains("Class II") || classL.Contains("Class II") || classR.Contains("الثاني") || classL.Contains("الثاني"))
-                    summary += t.Get("analysis.molar_summary_ii");
-                else if (classR.Contains("Class III") || classL.Contains("Class III") || classR.Contains("الثالث") || classL.Contains("الثالث"))
+                // "Class III" is tested first because every "Class III" string also contains
+                // "Class II"; a II/III asymmetry gets only the Class III summary.
+                if (classR.Contains("Class III") || classL.Contains("Class III") || classR.Contains("الثالث") || classL.Contains("الثالث"))
                     summary += t.Get("analysis.molar_summary_iii");
+                else if (classR.Contains("Class II") || classL.Contains("Class II") || classR.Contains("الثاني") || classL.Contains("الثاني"))
+                    summary += t.Get("analysis.molar_summary_ii");
 
                 txtSummaryNotes.Text = summary;
             }).Execute(null);
@@ -637,8 +635,8 @@ namespace TorriBex.Views
                 string classR = ClassifyCanine(apR_r, t);
                 string classL = ClassifyCanine(apL_l, t);
 
-                var (fillR, maroonR) = GetClassColor(classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : "Class I");
-                var (fillL, maroonL) = GetClassColor(classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : "Class I");
+                var (fillR, maroonR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillL, maroonL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
 
                 // --- RIGHT CARD ---
                 txtRightTitle.Text = t.Get("analysis.right_side") + " (UR3→LR3)";
@@ -808,7 +806,7 @@ namespace TorriBex.Views
                 txtOverbiteStatus.Foreground = obColor;
 
                 txtAngleClass.Text = angleClass;
-                txtAngleClass.Foreground = angleClass.Contains("Class I") || angleClass.Contains("الصنف الأول")
+                txtAngleClass.Foreground = (!angleClass.Contains("Class II") && angleClass.Contains("Class I")) || angleClass.Contains("الصنف الأول")
                     ? new SolidColorBrush(Color.FromRgb(0x10, 0xB9, 0x81))
                     : new SolidColorBrush(Color.FromRgb(0xF5, 0x9E, 0x0B));
                 txtAngleDesc.Text = angleDesc;

@@ -623,17 +623,12 @@ namespace TorriBex.Views
                         foreach (var prop in doc.RootElement.EnumerateObject())
                         {
                             var key = prop.Name;
-                            // Existing two-element entries (landmarks and calibration points) are
-                            // copied through, and custom points are replaced. Single-element
-                            // settings such as __TiltAngle__, __PixelsPerMm__ and
-                            // __CalibrationMm__ fail the length check, so they are not written
-                            // back.
+                            // Every existing entry (landmarks, calibration points and settings
+                            // such as __TiltAngle__, __PixelsPerMm__ and __CalibrationMm__) is
+                            // copied through, and custom points are replaced. Clone keeps each
+                            // value after the document is disposed.
                             if (key == "__CustomPoints__") continue;
-                            var valueElement = prop.Value;
-                            if (valueElement.ValueKind == JsonValueKind.Array && valueElement.GetArrayLength() == 2)
-                            {
-                                data[key] = new double[] { valueElement[0].GetDouble(), valueElement[1].GetDouble() };
-                            }
+                            data[key] = prop.Value.Clone();
                         }
                     }
                     catch { }
@@ -810,6 +805,11 @@ namespace TorriBex.Views
                 kvp.Value.Visibility = _isLandmarksVisible ? Visibility.Visible : Visibility.Hidden;
             }
             txtToggleLandmarks.Text = _isLandmarksVisible ? "إخفاء النقاط" : "إظهار النقاط";
+        }
+
+        private void btnDrawingLab_Click(object sender, RoutedEventArgs e)
+        {
+            new DrawingLabWindow(imgCeph.Source, _patient?.PatientName ?? "", _patient?.PatientIdNumber ?? "", Window.GetWindow(this)).ShowDialog();
         }
 
         private void btnExit_Click(object sender, RoutedEventArgs e)

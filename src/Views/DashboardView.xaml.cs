@@ -156,5 +156,10 @@ namespace TorriBex.Views
         {
             _mainWindow.NavigateToSearchPatient();
         }
+
+        private void btnActiveAppointments_Click(object sender, RoutedEventArgs e)
+        {
+            _mainWindow.NavigateToActiveAppointments();
+        }
     }
 }

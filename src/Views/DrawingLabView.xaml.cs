@@ -79,6 +79,7 @@ namespace TorriBex.Views
         /// The "ID: " prefix is stripped on read, so the getter returns the value that was set.
         /// </summary>
         public string CaseId { get => txtCaseId.Text.Replace("ID: ", ""); set => txtCaseId.Text = "ID: " + value; }
+        public ImageSource? Radiograph { get => imgRadiographUnderlay.Source; set => imgRadiographUnderlay.Source = value; }
 
         private bool _isRadiographHidden = false;
 
