@@ -106,6 +106,7 @@ public static partial class ReportPrintService
     {
         // The QuestPDF license type must be set before a document is generated.
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Filter = "PDF Document (*.pdf)|*.pdf",
@@ -341,6 +342,16 @@ public static partial class ReportPrintService
         int childCount = VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < childCount; i++)
             ApplyFlowDirectionLeftToRight(VisualTreeHelper.GetChild(root, i));
+    }
+
+    private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(child); parent != null; parent = VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T match)
+                return match;
+        }
+        return null;
     }
 
     private sealed partial class PrintElementState
