@@ -13,6 +13,7 @@ public class LicenseTests
 {
     public LicenseTests()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(ActivationManager.DataFile)!);
         File.Delete(ActivationManager.DataFile);
         File.Delete(ActivationManager.GuardFile);
     }
