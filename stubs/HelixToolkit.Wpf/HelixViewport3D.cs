@@ -22,6 +22,8 @@ namespace HelixToolkit.Wpf
         public HelixViewport3D()
         {
             _viewport.Camera = CreateDefaultCamera();
+            // The hosted viewport is the only visual child, so no ItemsControl template is built.
+            Template = null;
             // A transparent background lets the control take mouse input over empty space.
             _host = new Border { Background = Brushes.Transparent, Child = _viewport };
             AddVisualChild(_host);
