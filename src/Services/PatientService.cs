@@ -164,6 +164,13 @@ namespace TorriBex.Services
                 .ToListAsync();
         }
 
+        public async Task AddAppointmentAsync(Appointment appointment)
+        {
+            var db = _dbContext;
+            db.Appointments.Add(appointment);
+            await db.SaveChangesAsync();
+        }
+
         public async Task CompleteAppointment(Guid appointmentId)
         {
             var db = _dbContext;

@@ -85,6 +85,12 @@ namespace TorriBex.Views
             analysisContent.Visibility = Visibility.Visible;
 
             string modelFolder = _patient.Model3DPath ?? "";
+            // A patient booked without a 3D model has no folder for the analysis views to read.
+            if (string.IsNullOrEmpty(modelFolder))
+            {
+                ShowNoData(btn.Content?.ToString() ?? "");
+                return;
+            }
             switch (btn.Name)
             {
                 case "btnBolton":
@@ -949,12 +955,14 @@ namespace TorriBex.Views
             // Unsubscribing here releases this view from the singleton's event before navigating
             // away.
             TranslationManager.Instance.LanguageChanged -= OnLanguageChanged;
+            SharedClassificationPoints = null;
             _mainWindow.NavigateToModel3D(_patient);
         }
 
         private void btnGoHome_Click(object sender, RoutedEventArgs e)
         {
             TranslationManager.Instance.LanguageChanged -= OnLanguageChanged;
+            SharedClassificationPoints = null;
             _mainWindow.NavigateToDashboard();
         }
 

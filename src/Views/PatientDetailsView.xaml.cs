@@ -23,6 +23,7 @@ namespace TorriBex.Views
     {
         private readonly MainWindow _mainWindow;
         private readonly Patient? _patient;
+        private readonly PatientService _patientService;
         private AxisAngleRotation3D? _axisAngleRotation;
         private DispatcherTimer? _rotationTimer;
         private double _currentAngle = 0;
@@ -35,18 +36,20 @@ namespace TorriBex.Views
         private enum JawType { Upper = 0, Lower = 1 }
         private readonly Dictionary<JawType, System.Windows.Media.Media3D.Model3DGroup> _jawGroups = new();
 
-        public PatientDetailsView(MainWindow mainWindow, Patient patient)
+        public PatientDetailsView(MainWindow mainWindow, Patient patient, PatientService patientService)
         {
             InitializeComponent();
 
             _mainWindow = mainWindow;
             _patient = patient;
+            _patientService = patientService;
 
             // Initialize groups
             _jawGroups[JawType.Upper] = new Model3DGroup();
             _jawGroups[JawType.Lower] = new Model3DGroup();
 
             LoadPatientData();
+            LoadBookingUsers();
             // Fire-and-forget. Load3DModelAsync catches its own exceptions and shows them, so
             // nothing escapes unobserved.
             _ = Load3DModelAsync();
@@ -632,6 +635,45 @@ namespace TorriBex.Views
             }
 
             _mainWindow.NavigateToModel3D(_patient);
+        }
+
+        private void LoadBookingUsers()
+        {
+            // Today is preselected, and the signed-in user is the one the visit is assigned to.
+            dpAppointmentDate.SelectedDate = DateTime.Today;
+            using (var db = new TorriBex.Data.AppDbContext())
+            {
+                cmbAppointmentUser.ItemsSource = db.Users.OrderBy(u => u.Username).ToList();
+            }
+            cmbAppointmentUser.SelectedValue = AppSession.CurrentUser?.Id;
+        }
+
+        private async void btnBookAppointment_Click(object sender, RoutedEventArgs e)
+        {
+            if (_patient == null) return;
+
+            if (cmbVisitType.SelectedItem is not ComboBoxItem visitType || cmbAppointmentUser.SelectedItem is not User user)
+            {
+                CustomMessageBox.Show("الرجاء اختيار نوع الزيارة والمستخدم المسؤول عن الموعد.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            try
+            {
+                await _patientService.AddAppointmentAsync(new Appointment
+                {
+                    PatientId = _patient.PatientGuid,
+                    PatientName = _patient.PatientName,
+                    AppointmentDate = dpAppointmentDate.SelectedDate ?? DateTime.Today,
+                    VisitType = visitType.Content?.ToString() ?? "",
+                    AssignedToUserId = user.Id
+                });
+                CustomMessageBox.Show("تم حجز الموعد بنجاح!", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show("حدث خطأ أثناء حجز الموعد: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }

@@ -120,10 +120,10 @@ public class PatientServiceTests
         var doctorId = Guid.NewGuid();
         var later = new Appointment { PatientName = "B", AssignedToUserId = doctorId, AppointmentDate = DateTime.Today.AddHours(15) };
         var first = new Appointment { PatientName = "A", AssignedToUserId = doctorId, AppointmentDate = DateTime.Today.AddHours(8) };
-        _db.Appointments.AddRange(later, first,
+        foreach (var appointment in new[] { later, first,
             new Appointment { PatientName = "Other doctor", AssignedToUserId = Guid.NewGuid(), AppointmentDate = DateTime.Today.AddHours(9) },
-            new Appointment { PatientName = "Yesterday", AssignedToUserId = doctorId, AppointmentDate = DateTime.Today.AddDays(-1) });
-        await _db.SaveChangesAsync();
+            new Appointment { PatientName = "Yesterday", AssignedToUserId = doctorId, AppointmentDate = DateTime.Today.AddDays(-1) } })
+            await new PatientService(new AppDbContext()).AddAppointmentAsync(appointment);
 
         var today = await new PatientService(new AppDbContext()).GetTodayActiveAppointments(doctorId);
         Assert.Equal(new[] { "A", "B" }, today.Select(a => a.PatientName));
