@@ -113,9 +113,9 @@ public partial class MainWindow : Window
                              TorriBex.Services.Model3DReportIntegrator.Model3DMetrics? model3DMetrics, 
                              System.Windows.Media.Imaging.BitmapSource? cephSnapshot) 
     { 
-        // The null-forgiving operators only silence nullability warnings. Null metrics or a null
-        // snapshot are still passed through to the view.
-        MainContent.Content = ActivatorUtilities.CreateInstance<ReportPageView>(App.ServiceProvider!, this, patient, results, model3DMetrics!, cephSnapshot!); 
+        // Built directly: the view takes no services, and ActivatorUtilities rejects a null
+        // argument, such as the snapshot of an image area that could not be rendered.
+        MainContent.Content = new ReportPageView(this, patient, results, model3DMetrics!, cephSnapshot); 
     }
     public void NavigateToExpiredLicense() => MainContent.Content = ActivatorUtilities.CreateInstance<ExpiredLicenseView>(App.ServiceProvider!, this);
     

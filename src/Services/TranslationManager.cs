@@ -68,20 +68,20 @@ namespace TorriBex.Services
 
         public void LoadLanguage(string langCode)
         {
-            string path = Helpers.SecurityHelper.SecurePathCombine(AppDomain.CurrentDomain.BaseDirectory, "Lang", langCode + ".json");
-            if (!File.Exists(path))
-            {
-                path = Helpers.SecurityHelper.SecurePathCombine(AppDomain.CurrentDomain.BaseDirectory, "..\\..\\..\\Lang", langCode + ".json");
-            }
-            if (!File.Exists(path))
-            {
-                path = Helpers.SecurityHelper.SecurePathCombine(Environment.CurrentDirectory, "Lang", langCode + ".json");
-            }
-
-            if (!File.Exists(path)) return;
-
             try
             {
+                string path = Helpers.SecurityHelper.SecurePathCombine(AppDomain.CurrentDomain.BaseDirectory, "Lang", langCode + ".json");
+                if (!File.Exists(path))
+                {
+                    path = Helpers.SecurityHelper.SecurePathCombine(AppDomain.CurrentDomain.BaseDirectory, "..\\..\\..\\Lang", langCode + ".json");
+                }
+                if (!File.Exists(path))
+                {
+                    path = Helpers.SecurityHelper.SecurePathCombine(Environment.CurrentDirectory, "Lang", langCode + ".json");
+                }
+
+                if (!File.Exists(path)) return;
+
                 var json = File.ReadAllText(path);
                 var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                 if (dict != null)

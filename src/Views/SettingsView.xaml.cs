@@ -32,6 +32,12 @@ namespace TorriBex.Views
             LoadSystemInfo();
             LoadLicenseInfo();
 
+            var clinic = ClinicSettings.Load();
+            txtClinicName.Text = clinic.ClinicName;
+            txtClinicPhone.Text = clinic.ClinicPhone;
+            _clinicLogoPath = clinic.ClinicLogoPath;
+            txtClinicLogo.Text = Path.GetFileName(_clinicLogoPath);
+
             var currentLang = TranslationManager.Instance.CurrentLang;
             foreach (ComboBoxItem item in cmbLanguage.Items)
             {
@@ -187,7 +193,7 @@ namespace TorriBex.Views
 
                 string filePath = SecurityHelper.SecurePathCombine(appFolder, "clinic.json");
                 // The logo is saved as the picked file's absolute path, not a copy. If no logo was
-                // picked in this session, an empty path is written, replacing any earlier value.
+                // picked in this session, the stored path loaded when the screen opened is kept.
                 var data = new Dictionary<string, string>
                 {
                     ["ClinicName"] = txtClinicName.Text ?? "",
@@ -447,6 +453,15 @@ namespace TorriBex.Views
             if (Path.GetExtension(backupFilePath).Equals(".db", StringComparison.OrdinalIgnoreCase))
             {
                 string dbPath = SecurityHelper.SecurePathCombine(appRoot, "ceph_database.db");
+                // As in the zip branch: the pooled connections release the live file first, and
+                // the old database's -shm/-wal side files do not stay beside the restored one.
+                SqliteConnection.ClearAllPools();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                foreach (var f in new[] { dbPath + "-shm", dbPath + "-wal" })
+                {
+                    if (File.Exists(f)) File.Delete(f);
+                }
                 File.Copy(backupFilePath, dbPath, true);
                 return;
             }
