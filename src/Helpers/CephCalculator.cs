@@ -169,10 +169,10 @@ public static class CephCalculator
             res.Add(new AnalysisResult
             {
                 Name = "Facial Axis",
-                Value = GetAngleLines(p["Pt"], p[mandibEnd], p["Ba"], p["N"]),
+                Value = GetAngleLines(p["Pt"], p[mandibEnd], p["N"], p["Ba"]),
                 Normal = "90° (±3)", NormalValue = 90, Tolerance = 3,
                 Category = "Vertical", Reference = "Ricketts",
-                PointIds = new List<string> { "Pt", mandibEnd, "Ba", "N" }
+                PointIds = new List<string> { "Pt", mandibEnd, "N", "Ba" }
             });
 
         if (HasAll(p, "Ar", "Go", "Me"))

@@ -112,11 +112,11 @@ public sealed class ClinicalDiagnosticEngine
 
     private static string DiagnoseAnb(double v)
     {
-        if (v >= 1.0 && v <= 4.0) return "Skeletal Class I Relation (Normal jaw relationship)";
+        if (v >= 0.0 && v <= 4.0) return "Skeletal Class I Relation (Normal jaw relationship)";
         if (v > 4.0) return "Skeletal Class II Relation (Maxillary prognathism or Mandibular retrognathism)";
         return "Skeletal Class III Relation (Mandibular prognathism or Maxillary retrognathism)";
     }
-    private static bool IsAnbAbnormal(double v) => v < 1.0 || v > 4.0;
+    private static bool IsAnbAbnormal(double v) => v < 0.0 || v > 4.0;
 
     private static string DiagnoseSna(double v)
     {

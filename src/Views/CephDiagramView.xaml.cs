@@ -660,9 +660,9 @@ namespace TorriBex.Views
             {
                 double ppm = _pixelsPerMm;
                 // The print scale divides by this value, so zero or negative would give an
-                // infinite or flipped page. It starts at 1.0 and only changes when a saved
-                // __PixelsPerMm__ entry is loaded.
-                if (ppm <= 0)
+                // infinite or flipped page. An uncalibrated analysis is saved with 1.0, so a
+                // missing calibration length (as for the ruler drawing) also warns.
+                if (ppm <= 0 || _calibrationMm <= 0)
                 {
                     CustomMessageBox.Show("تنبيه: يرجى إتمام عملية معايرة المسطرة (10 ملم) أولاً لضمان دقة أبعاد الطباعة الطبية الحقيقية.", "تنبيه المعايرة", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -690,7 +690,19 @@ namespace TorriBex.Views
                 // print scale above is applied afterwards through the LayoutTransform rather than
                 // baked into the bitmap.
                 var renderBitmap = new RenderTargetBitmap(BitmapWidth, BitmapHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-                renderBitmap.Render(TransformContainer);
+                // Render draws the container with its own RenderTransform, so the on-screen fit,
+                // zoom, pan and tilt are set aside for the snapshot and restored afterwards.
+                var screenTransform = TransformContainer.RenderTransform;
+                try
+                {
+                    TransformContainer.RenderTransform = Transform.Identity;
+                    TransformContainer.UpdateLayout();
+                    renderBitmap.Render(TransformContainer);
+                }
+                finally
+                {
+                    TransformContainer.RenderTransform = screenTransform;
+                }
 
                 var imageVisual = new System.Windows.Controls.Image
                 {

@@ -219,7 +219,6 @@ namespace TorriBex.Views
                 // The Skeletal view is shown first after loading. The tilt is applied only after
                 // the landmarks are known.
                 ApplyFilter("Skeletal");
-                DrawAllLandmarks();
                 if (_allResults.Count > 0)
                 {
                     ResultsList.SelectedIndex = 0;

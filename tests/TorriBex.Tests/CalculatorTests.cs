@@ -101,6 +101,7 @@ public class CalculatorTests
     [Theory]
     // ANB norm 2° ± 2; Wits norm 0 mm ± 1 for female, -1 mm ± 1 for male.
     [InlineData("F", 2.0, 0.5)]
+    [InlineData("F", 0.5, 0.5)]
     [InlineData("female", 5.5, 1.5)]
     [InlineData("أنثى", -1.0, -1.5)]
     [InlineData("F", 3.0, 3.0)]
@@ -125,6 +126,20 @@ public class CalculatorTests
             Assert.Contains(status switch { ResultStatus.High => high, ResultStatus.Low => low, _ => normal }, finding.Diagnosis);
             Assert.True(!finding.IsAbnormal || status != ResultStatus.Normal, $"{name} {finding.Diagnosis} vs {status}");
         }
+    }
+
+    [Fact]
+    public void FacialAxisOpensAsTheChinMovesForwardAndReadsBrachyfacialAbove93()
+    {
+        // Ba -> N runs forward along x; with Gn straight below Pt the axis meets N -> Ba at 90°.
+        var results = new[] { 30.0, 60.0 }.Select(gnX => CephCalculator.CalculateAll(new()
+            { ["Ba"] = new(0, 0), ["N"] = new(100, 0), ["Pt"] = new(30, 0), ["Gn"] = new(gnX, 100) })
+            .Single(r => r.Name == "Facial Axis")).ToList();
+
+        Assert.Equal(90.0, results[0].Value, 6);
+        Assert.Equal(90.0 + Math.Atan2(30, 100) * 180 / Math.PI, results[1].Value, 6);
+        var finding = ClinicalDiagnosticEngine.Instance.Evaluate(results.Skip(1), "F").Single();
+        Assert.Contains("Brachyfacial", finding.Diagnosis);
     }
 
     [Theory]
