@@ -88,8 +88,8 @@ public static class LabReportBuilder
                     ? $"• النسبة الكلية ({report.OverallRatio:F2}%) {ovStatus}."
                     : $"• Overall Ratio is {ovStatus} ({report.OverallRatio:F2}%).";
 
-                // This text and the educational note are fixed. They read the same whatever
-                // antStatus and ovStatus turn out to be.
+                // These two sentences are for two normal ratios. A ratio outside its band gives the
+                // Bolton screen's own texts instead (BuildInterpretation, SetEducationalNote).
                 report.ClinicalSignificance = isAr 
                     ? "الدلالة السريرية: لا يوجد تناقض كبير في حجم الأسنان. يمكن تطبيق ميكانيكا علاج قياسية دون تعديلات متعلقة بولتون."
                     : "Clinical Significance: No major tooth size discrepancy. Standard treatment mechanics can be applied.";
@@ -97,6 +97,17 @@ public static class LabReportBuilder
                 report.EducationalNote = isAr
                     ? "النسبة ضمن النطاق المثالي. مما يشير إلى تناسق ممتاز (Harmony) بين حجم الأسنان العلوية والسفلية، مما يسهل تحقيق إطباق مثالي وبروز طبيعي."
                     : "The ratio is within the ideal range, indicating excellent harmony between upper and lower tooth sizes, facilitating ideal occlusion and normal overjet.";
+
+                bool antLow = report.AnteriorRatio < 75.55, antHigh = report.AnteriorRatio > 78.85;
+                bool ovLow = report.OverallRatio < 89.39, ovHigh = report.OverallRatio > 93.21;
+                if (antLow || antHigh || ovLow || ovHigh)
+                {
+                    var T = TranslationManager.Instance;
+                    report.ClinicalSignificance = T.Get(antLow || ovLow ? "bolton.clinical_low" : "bolton.clinical_high",
+                        report.AnteriorRatio.ToString("F2"), ovLow ? "LOW" : ovHigh ? "HIGH" : "within normal range", report.OverallRatio.ToString("F2"),
+                        ovLow ? T.Get("bolton.status_low") : ovHigh ? T.Get("bolton.status_high") : T.Get("bolton.status_normal"));
+                    report.EducationalNote = T.Get(antLow ? "bolton.edu_low" : antHigh ? "bolton.edu_high" : "bolton.edu_normal");
+                }
             }
         }
 

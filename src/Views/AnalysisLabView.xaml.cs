@@ -206,6 +206,8 @@ namespace TorriBex.Views
         // ============================
         private void ShowResultPanel()
         {
+            // The hosted view is cleared too, since Export PDF picks its report from it.
+            analysisContent.Content = null;
             analysisContent.Visibility = Visibility.Collapsed;
             analysisResultsPanel.Visibility = Visibility.Visible;
         }

@@ -63,6 +63,14 @@ namespace TorriBex.Views
             // The first call fills the texts and values, so construction already performs the file
             // read.
             OnLangChanged();
+            // The gauge's parent has no width before layout, so the gauge is positioned again
+            // once the view is loaded.
+            Loaded += BoltonAnalysisView_Loaded;
+        }
+
+        private void BoltonAnalysisView_Loaded(object sender, RoutedEventArgs e)
+        {
+            UpdateGauge(_anteriorRatio, _antNormalLow, _antNormalHigh);
         }
 
         private void OnLangChanged()
@@ -338,7 +346,7 @@ namespace TorriBex.Views
             // Fall back to a default width when the marker has no parent element
             double barWidth = 400.0;
             // The parent is the inner overlay Grid. Before layout its ActualWidth is 0, so the
-            // method returns early and the gauge stays unpositioned until the next recalculation.
+            // method returns early and the Loaded handler positions the gauge.
             if (gaugeMarker.Parent is System.Windows.FrameworkElement parent)
                 barWidth = parent.ActualWidth;
 

@@ -158,7 +158,7 @@ namespace TorriBex.Views
                     string jaw = g.type == JawType.Upper ? "Upper" : g.type == JawType.Lower ? "Lower" : "Total";
                     // A jaw is reported as coloured when any sub-model names a texture path, even
                     // if that file is missing and the shaded colour was used.
-                    bool hasTex = g.subModels.Any(s => s.TexturePath != null);
+                    bool hasTex = g.subModels.Any(s => !string.IsNullOrEmpty(s.TexturePath));
                     return $"{jaw}({(hasTex ? "ملون" : "رمادي")})";
                 }));
 

@@ -211,7 +211,7 @@ public partial class Model3DView : UserControl
                 // currently being measured is replaced or cleared, so the other jaw's saved values
                 // are kept.
                 var store = await LoadArchWidthStoreAsync(awPath);
-                var targetJaw = GetArchWidthTargetJaw();
+                var targetJaw = _archWidthJaw;
                 bool hadPremolar = _archWidthPremolarP1.HasValue;
                 bool hadMolar = _archWidthMolarP1.HasValue;
 

@@ -607,6 +607,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			txtStatus.Text = "يرجى اختيار فك واحد فقط (Upper أو Lower) لقياس عرض القوس";
 			return;
 		}
+		_archWidthJaw = GetArchWidthTargetJaw();
 		_archWidthTempPoints.Add(point);
 		SphereVisual3D sphereVisual3D = new SphereVisual3D
 		{

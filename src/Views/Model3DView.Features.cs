@@ -35,7 +35,7 @@ namespace TorriBex.Views
                 {
                     string path = SecurityHelper.SecurePathCombine(_modelFolder!, ArchWidthFile);
                     var store = await LoadArchWidthStoreAsync(path);
-                    var currentJaw = GetArchWidthTargetJaw();
+                    var currentJaw = _archWidthJaw;
 
                     // Presence is judged by the first point of each pair only, so a half-finished
                     // pair still counts as current data and is saved with a null second point.

@@ -122,6 +122,9 @@ namespace TorriBex.Views
         private Point3D? _archWidthPremolarP2 = null;
         private Point3D? _archWidthMolarP1 = null;
         private Point3D? _archWidthMolarP2 = null;
+        // The jaw the held arch-width points were measured on; the values loaded on open are the
+        // Maxillary ones.
+        private JawType _archWidthJaw = JawType.Upper;
         public double PremolarWidth { get; private set; }
         public double MolarWidth { get; private set; }
         #endregion

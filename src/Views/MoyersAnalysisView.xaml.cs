@@ -85,8 +85,8 @@ namespace TorriBex.Views
             InitializeComponent();
             LoadData(modelFolder);
             // Handlers are attached after LoadData, so setting txtSiInput.Text there does not
-            // trigger Calculate; results stay at their XAML defaults until the user edits or
-            // changes the method.
+            // trigger Calculate; it runs once here for the loaded incisor sum.
+            Calculate();
             this.txtSiInput.TextChanged += OnInputsChanged;
             this.cmbProbability.SelectionChanged += OnInputsChanged;
             this.Unloaded += MoyersAnalysisView_Unloaded;
