@@ -85,7 +85,7 @@ public static class ImageProcessor
         try
         {
             using var fs = File.OpenRead(path);
-            var buffer = new byte[64];
+            var buffer = new byte[132];
             // A short read leaves the rest of the buffer at zero from allocation. Later checks
             // that index past bytesRead compare against those zeros instead of file data.
             var bytesRead = fs.Read(buffer, 0, buffer.Length);
@@ -535,6 +535,7 @@ public static class ImageProcessor
                 return null;
 
             var bitsAllocated = dataset.GetSingleValueOrDefault(DicomTag.BitsAllocated, (ushort)8);
+            var bitsStored = dataset.GetSingleValueOrDefault(DicomTag.BitsStored, bitsAllocated);
             var samplesPerPixel = dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, (ushort)1);
             var photometric = dataset.GetSingleValueOrDefault(DicomTag.PhotometricInterpretation, (ushort)0);
 
@@ -554,13 +555,14 @@ public static class ImageProcessor
             }
             else if (bitsAllocated <= 16)
             {
-                // Sample values are stretched linearly from the full allocated range down to 0 to
-                // 255. Example: with 16 bits, maxVal is 65535 and a sample of 32768 becomes 127.
-                int maxVal = (int)Math.Pow(2, bitsAllocated) - 1;
+                // Sample values are stretched linearly from the stored range (BitsStored, 12 or 14
+                // bits for most detectors) down to 0 to 255; bits above it are not part of the
+                // sample. Example: with 12 bits stored, maxVal is 4095 and a sample of 2048 becomes 127.
+                int maxVal = (int)Math.Pow(2, bitsStored) - 1;
                 for (int i = 0; i < rows * cols; i++)
                 {
                     // Each sample is two bytes read in machine byte order at offset i * 2.
-                    int value = (int)(BitConverter.ToUInt16(pixelData, i * 2) * 255.0 / maxVal);
+                    int value = (int)((BitConverter.ToUInt16(pixelData, i * 2) & maxVal) * 255.0 / maxVal);
                     int rgbaIndex = i * 4;
                     rgbaData[rgbaIndex] = (byte)value;
                     rgbaData[rgbaIndex + 1] = (byte)value;

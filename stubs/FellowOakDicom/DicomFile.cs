@@ -24,6 +24,7 @@ namespace FellowOakDicom
         public static readonly DicomTag Rows = new(0x0028, 0x0010, "US");
         public static readonly DicomTag Columns = new(0x0028, 0x0011, "US");
         public static readonly DicomTag BitsAllocated = new(0x0028, 0x0100, "US");
+        public static readonly DicomTag BitsStored = new(0x0028, 0x0101, "US");
         public static readonly DicomTag PixelData = new(0x7FE0, 0x0010, "OW");
         internal static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010, "UI");
 
