@@ -75,10 +75,12 @@ public static class LabReportBuilder
                 // The normal band is 75.55–78.85. Values below it are Deficient and values above
                 // it are Excess. Example: lower sum 39.0 and upper sum 50.0 give 78.00%, which is
                 // Normal.
-                string antStatus = report.AnteriorRatio >= 75.55 && report.AnteriorRatio <= 78.85 ? (isAr ? "طبيعي" : "Normal") : (report.AnteriorRatio < 75.55 ? (isAr ? "نقص" : "Deficient") : (isAr ? "زيادة" : "Excess"));
+                bool antLow = report.AnteriorRatio < 75.55, antHigh = report.AnteriorRatio > 78.85;
+                string antStatus = antLow ? (isAr ? "نقص" : "Deficient") : (antHigh ? (isAr ? "زيادة" : "Excess") : (isAr ? "طبيعي" : "Normal"));
                 // The normal band is 89.39–93.21. Example: lower sum 85.0 and upper sum 93.0 give
                 // 91.40%, which is Normal.
-                string ovStatus = report.OverallRatio >= 89.39 && report.OverallRatio <= 93.21 ? (isAr ? "طبيعي" : "Normal") : (report.OverallRatio < 89.39 ? (isAr ? "نقص" : "Deficient") : (isAr ? "زيادة" : "Excess"));
+                bool ovLow = report.OverallRatio < 89.39, ovHigh = report.OverallRatio > 93.21;
+                string ovStatus = ovLow ? (isAr ? "نقص" : "Deficient") : (ovHigh ? (isAr ? "زيادة" : "Excess") : (isAr ? "طبيعي" : "Normal"));
 
                 report.ClinicalInterpretationText1 = isAr 
                     ? $"• نسبة بولتون الأمامية {antStatus} ({report.AnteriorRatio:F2}%). علاقة حجم الأسنان الأمامية {(antStatus == "طبيعي" ? "متناغمة" : "غير متناغمة")}." 
@@ -98,8 +100,6 @@ public static class LabReportBuilder
                     ? "النسبة ضمن النطاق المثالي. مما يشير إلى تناسق ممتاز (Harmony) بين حجم الأسنان العلوية والسفلية، مما يسهل تحقيق إطباق مثالي وبروز طبيعي."
                     : "The ratio is within the ideal range, indicating excellent harmony between upper and lower tooth sizes, facilitating ideal occlusion and normal overjet.";
 
-                bool antLow = report.AnteriorRatio < 75.55, antHigh = report.AnteriorRatio > 78.85;
-                bool ovLow = report.OverallRatio < 89.39, ovHigh = report.OverallRatio > 93.21;
                 if (antLow || antHigh || ovLow || ovHigh)
                 {
                     var T = TranslationManager.Instance;

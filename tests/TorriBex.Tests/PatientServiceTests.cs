@@ -123,7 +123,7 @@ public class PatientServiceTests
         foreach (var appointment in new[] { later, first,
             new Appointment { PatientName = "Other doctor", AssignedToUserId = Guid.NewGuid(), AppointmentDate = DateTime.Today.AddHours(9) },
             new Appointment { PatientName = "Yesterday", AssignedToUserId = doctorId, AppointmentDate = DateTime.Today.AddDays(-1) } })
-            await new PatientService(new AppDbContext()).AddAppointmentAsync(appointment);
+            await _service.AddAppointmentAsync(appointment);
 
         var today = await new PatientService(new AppDbContext()).GetTodayActiveAppointments(doctorId);
         Assert.Equal(new[] { "A", "B" }, today.Select(a => a.PatientName));
