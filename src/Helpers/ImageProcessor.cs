@@ -240,22 +240,21 @@ public static class ImageProcessor
         try
         {
             using var fs = File.OpenRead(path);
-            Stream stream = fs;
             // The compressed and plain variants are told apart by the ".gz" suffix alone, not by
             // the gzip magic.
-            if (path.EndsWith(".gz"))
-                stream = new GZipStream(fs, CompressionMode.Decompress);
+            using Stream stream = path.EndsWith(".gz") ? new GZipStream(fs, CompressionMode.Decompress) : fs;
 
             var header = new byte[348];
             stream.ReadExactly(header, 0, 348);
 
-            var dim1 = BitConverter.ToInt16(header, 40);
-            var dim2 = BitConverter.ToInt16(header, 42);
-            var dim3 = BitConverter.ToInt16(header, 44);
+            // dim[0] at byte 40 is the number of dimensions; dim[1] to dim[3] follow it.
+            var dim1 = BitConverter.ToInt16(header, 42);
+            var dim2 = BitConverter.ToInt16(header, 44);
+            var dim3 = BitConverter.ToInt16(header, 46);
 
             metadata.Width = dim1;
             metadata.Height = dim2;
-            metadata.BitDepth = header[70] * 8;
+            metadata.BitDepth = BitConverter.ToInt16(header, 72);
 
             metadata.Tags["Dim1"] = dim1.ToString();
             metadata.Tags["Dim2"] = dim2.ToString();
@@ -448,13 +447,14 @@ public static class ImageProcessor
         // The GUID makes every output name new, so a save never targets an existing file. This
         // matters because File.OpenWrite does not truncate.
         var fileName = $"{prefix}{Guid.NewGuid():N}.png";
-        var destPath = SecurityHelper.SecurePathCombine(outputFolder, fileName);
-
-        // The folder must exist before SaveAsPng opens the destination.
-        Directory.CreateDirectory(outputFolder);
 
         try
         {
+            var destPath = SecurityHelper.SecurePathCombine(outputFolder, fileName);
+
+            // The folder must exist before SaveAsPng opens the destination.
+            Directory.CreateDirectory(outputFolder);
+
             BitmapSource? processed;
 
             switch (metadata.Format)
@@ -583,25 +583,30 @@ public static class ImageProcessor
     }
 
     /// <summary>
-    /// The header is followed directly by the first width by height slice. Only one-, two- and
-    /// four-byte datatypes change the voxel size, and every other code is read as one byte.
+    /// The first width by height slice starts at vox_offset. Only one-, two- and four-byte
+    /// datatypes change the voxel size, and every other code is read as one byte.
     /// </summary>
     private static BitmapSource? LoadNiftiImage(string path)
     {
         try
         {
             using var fs = File.OpenRead(path);
-            Stream stream = fs;
-            if (path.EndsWith(".gz"))
-                stream = new GZipStream(fs, CompressionMode.Decompress);
+            using Stream stream = path.EndsWith(".gz") ? new GZipStream(fs, CompressionMode.Decompress) : fs;
 
             var header = new byte[348];
             stream.ReadExactly(header, 0, 348);
 
-            var width = BitConverter.ToInt16(header, 40);
-            var height = BitConverter.ToInt16(header, 42);
+            // dim[0] at byte 40 is the number of dimensions; dim[1] and dim[2] are width and height.
+            var width = BitConverter.ToInt16(header, 42);
+            var height = BitConverter.ToInt16(header, 44);
             var datatype = header[70];
             var bytesPerVoxel = datatype switch { 2 => 1, 4 => 2, 8 => 4, _ => 1 };
+
+            // The voxels start at vox_offset (a float at byte 108, usually 352 in a .nii file),
+            // so the extension bytes between the header and it are skipped.
+            var voxOffset = (int)BitConverter.ToSingle(header, 108);
+            if (voxOffset > 348)
+                stream.ReadExactly(new byte[voxOffset - 348], 0, voxOffset - 348);
 
             var dataSize = width * height * bytesPerVoxel;
             var data = new byte[dataSize];
@@ -610,9 +615,9 @@ public static class ImageProcessor
             var rgbaData = new byte[width * height * 4];
             for (int i = 0; i < width * height; i++)
             {
-                // Two-byte voxels map 0 to 65535 onto 0 to 255 in integer maths. Example: 65535
-                // gives 255 and 257 gives 1.
-                byte value = bytesPerVoxel == 1 ? data[i] : (byte)(BitConverter.ToUInt16(data, i * 2) * 255 / 65535);
+                // Two- and four-byte voxels map the low two bytes, 0 to 65535, onto 0 to 255 in
+                // integer maths. Example: 65535 gives 255 and 257 gives 1.
+                byte value = bytesPerVoxel == 1 ? data[i] : (byte)(BitConverter.ToUInt16(data, i * bytesPerVoxel) * 255 / 65535);
                 int rgbaIndex = i * 4;
                 rgbaData[rgbaIndex] = value;
                 rgbaData[rgbaIndex + 1] = value;
@@ -714,8 +719,9 @@ public static class ImageProcessor
     }
 
     /// <summary>
-    /// Pixel bytes live in a separate file. When ElementDataFile is absent, a ".raw" file beside
-    /// the header is used. A named file is resolved through SecurePathCombine relative to the
+    /// With ElementDataFile = LOCAL the pixel bytes follow that header line in the same file.
+    /// Otherwise they live in a separate file: when ElementDataFile is absent, a ".raw" file beside
+    /// the header is used, and a named file is resolved through SecurePathCombine relative to the
     /// header's folder.
     /// </summary>
     private static BitmapSource? LoadMetaImage(string path)
@@ -746,12 +752,29 @@ public static class ImageProcessor
                 }
             }
 
-            var dataPath = string.IsNullOrEmpty(dataFile)
-                ? Path.ChangeExtension(path, ".raw")
-                : SecurityHelper.SecurePathCombine(Path.GetDirectoryName(path)!, dataFile);
-            if (!File.Exists(dataPath)) return null;
+            byte[] data;
+            if (dataFile == "LOCAL")
+            {
+                // ElementDataFile is the last header line. The data starts just after the newline
+                // that ends it. Example: as the fifth line, the data starts after the fifth '\n'.
+                var headerLines = Array.FindIndex(lines, l => l.StartsWith("ElementDataFile =")) + 1;
+                var fileBytes = File.ReadAllBytes(path);
+                var dataOffset = 0;
+                for (int lineCount = 0; lineCount < headerLines && dataOffset < fileBytes.Length; dataOffset++)
+                {
+                    if (fileBytes[dataOffset] == (byte)'\n') lineCount++;
+                }
+                data = fileBytes.Skip(dataOffset).ToArray();
+            }
+            else
+            {
+                var dataPath = string.IsNullOrEmpty(dataFile)
+                    ? Path.ChangeExtension(path, ".raw")
+                    : SecurityHelper.SecurePathCombine(Path.GetDirectoryName(path)!, dataFile);
+                if (!File.Exists(dataPath)) return null;
 
-            var data = File.ReadAllBytes(dataPath);
+                data = File.ReadAllBytes(dataPath);
+            }
             var rgbaData = new byte[width * height * 4];
 
             // Stopping at data.Length keeps a short data file from throwing. Pixels past the end
