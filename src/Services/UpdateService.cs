@@ -14,6 +14,7 @@ namespace TorriBex.Services
         public string Version { get; set; } = "";
         public string Notes { get; set; } = "";
         public string Url { get; set; } = "";
+        public string Digest { get; set; } = "";
     }
 
     public class UpdateService
@@ -50,7 +51,8 @@ namespace TorriBex.Services
                             {
                                 Version = remoteVersion,
                                 Notes = string.IsNullOrWhiteSpace(release.body) ? "تحديث جديد متاح." : release.body,
-                                Url = downloadUrl
+                                Url = downloadUrl,
+                                Digest = release.assets[0].digest ?? ""
                             };
                         }
                     }
@@ -70,6 +72,7 @@ namespace TorriBex.Services
         private class GitHubAsset
         {
             public string browser_download_url { get; set; } = string.Empty;
+            public string digest { get; set; } = string.Empty;
         }
 
         public async Task DownloadAndInstallUpdateAsync(UpdateInfo updateInfo, Action<double> onProgress)
@@ -122,6 +125,17 @@ namespace TorriBex.Services
                         while (isMoreToRead);
 
                         fileStream.Close();
+
+                        // The installer runs only if its SHA-256 matches the asset's "sha256:..."
+                        // digest in the release data; an asset without a digest is refused too.
+                        string fileDigest;
+                        using (var check = File.OpenRead(tempFile))
+                            fileDigest = "sha256:" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(check));
+                        if (!string.Equals(fileDigest, updateInfo.Digest, StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(tempFile);
+                            throw new InvalidOperationException("الملف الذي تم تنزيله لا يطابق بصمة الإصدار، ولن يتم تشغيله.");
+                        }
 
                         // Launch installer
                         Process.Start(new ProcessStartInfo

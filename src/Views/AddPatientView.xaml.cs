@@ -268,10 +268,10 @@ public partial class AddPatientView : UserControl
         {
             var patient = new Patient
             {
-                PatientIdNumber = txtPatientId.Text,
-                PatientName = txtPatientName.Text,
-                PhoneNumber = txtPhone.Text,
-                Age = txtAge.Text,
+                PatientIdNumber = id,
+                PatientName = name,
+                PhoneNumber = phone,
+                Age = age,
                 Gender = cmbGender.SelectedItem?.ToString() ?? "",
                 Notes = txtNotes.Text,
                 PatientGuid = Guid.NewGuid(),

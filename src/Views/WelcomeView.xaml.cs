@@ -15,6 +15,7 @@ namespace TorriBex.Views
     public partial class WelcomeView : UserControl
     {
         private readonly MainWindow _mainWindow;
+        private readonly System.Collections.Generic.List<Storyboard> _pulseStoryboards = new System.Collections.Generic.List<Storyboard>();
 
         /// <summary>
         /// Every language block must hold the same keys, because UpdateTexts and both scrolling
@@ -159,15 +160,21 @@ namespace TorriBex.Views
         }
 
         /// <summary>
-        /// This removes the handler that links the view to the TranslationManager singleton. It
-        /// also removes Loaded, so loading this same instance again does not restart the animations
-        /// or the size handlers.
+        /// This removes the handler that links the view to the TranslationManager singleton and
+        /// stops the forever-repeating animations. It also removes Loaded, so loading this same
+        /// instance again does not restart the animations or the size handlers.
         /// </summary>
         private void WelcomeView_Unloaded(object sender, RoutedEventArgs e)
         {
             TranslationManager.Instance.LanguageChanged -= OnLanguageChanged;
             marqueeCanvas.SizeChanged -= OnMarqueeSizeChanged;
             bannerCanvas.SizeChanged -= OnBannerSizeChanged;
+            foreach (var sb in _pulseStoryboards) sb.Stop();
+            marqueeText1.BeginAnimation(Canvas.LeftProperty, null);
+            marqueeText2.BeginAnimation(Canvas.LeftProperty, null);
+            txtStudentOfferBanner1.BeginAnimation(Canvas.LeftProperty, null);
+            txtStudentOfferBanner2.BeginAnimation(Canvas.LeftProperty, null);
+            StudentOfferGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, null);
             this.Loaded -= WelcomeView_Loaded;
             this.Unloaded -= WelcomeView_Unloaded;
         }
@@ -344,6 +351,7 @@ namespace TorriBex.Views
             Storyboard.SetTargetProperty(shimmerAnim, new PropertyPath("Offset"));
             shimmerStoryboard.Children.Add(shimmerAnim);
             shimmerStoryboard.Begin();
+            _pulseStoryboards.AddRange(new[] { storyboard, cursorStoryboard, pulseStoryboard, shimmerStoryboard });
         }
 
         /// <summary>
@@ -421,14 +429,14 @@ namespace TorriBex.Views
                 var anim1 = new DoubleAnimation { Duration = duration, RepeatBehavior = RepeatBehavior.Forever };
                 var anim2 = new DoubleAnimation { Duration = duration, RepeatBehavior = RepeatBehavior.Forever };
 
-                // For Arabic, copy 1 moves from -W to 0 and copy 2 follows just to its left (-2W
-                // to -W), so the text moves rightwards. For other languages, copy 2 starts at +W
-                // to the right of copy 1, and both move left by W.
+                // For Arabic, copy 1 starts over the canvas (0 to W) and copy 2 follows just to its
+                // left (-W to 0), and both move right by W. For other languages, copy 2 starts at
+                // +W to the right of copy 1, and both move left by W.
                 if (lang == "ar")
                 {
                     // Scrolls Left to Right seamlessly
-                    anim1.From = -totalWidth; anim1.To = 0;
-                    anim2.From = -totalWidth * 2; anim2.To = -totalWidth;
+                    anim1.From = 0; anim1.To = totalWidth;
+                    anim2.From = -totalWidth; anim2.To = 0;
                 }
                 else
                 {
@@ -514,8 +522,8 @@ namespace TorriBex.Views
 
                 if (lang == "ar")
                 {
-                    anim1.From = -totalWidth; anim1.To = 0;
-                    anim2.From = -totalWidth * 2; anim2.To = -totalWidth;
+                    anim1.From = 0; anim1.To = totalWidth;
+                    anim2.From = -totalWidth; anim2.To = 0;
                 }
                 else
                 {
