@@ -210,9 +210,10 @@ namespace TorriBex.Services
 
             var db = _dbContext;
             using var tx = await db.Database.BeginTransactionAsync();
+            Patient? patient = null;
             try
             {
-                var patient = await db.Patients.FirstOrDefaultAsync(p => p.PatientGuid == patientGuid);
+                patient = await db.Patients.FirstOrDefaultAsync(p => p.PatientGuid == patientGuid);
                 if (patient == null)
                     return AnalysisUpdateResult.Fail(AnalysisUpdateError.PatientNotFound);
 
@@ -228,6 +229,9 @@ namespace TorriBex.Services
             catch
             {
                 await tx.RollbackAsync();
+                // Detach so the rejected change is no longer tracked; otherwise a later
+                // SaveChanges on this shared context would write it after all.
+                if (patient != null) db.Entry(patient).State = EntityState.Detached;
                 return AnalysisUpdateResult.Fail(AnalysisUpdateError.DatabaseError);
             }
         }

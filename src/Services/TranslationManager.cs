@@ -91,9 +91,7 @@ namespace TorriBex.Services
                     LanguageChanged?.Invoke();
                 }
             }
-            catch (Exception)
-            {
-            }
+            catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
         }
 
         /// <summary>

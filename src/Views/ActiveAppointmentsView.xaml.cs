@@ -46,6 +46,7 @@ namespace TorriBex.Views
             }
             catch (Exception ex)
             {
+                CustomMessageBox.Show("حدث خطأ أثناء تحميل مواعيد اليوم: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -93,6 +94,7 @@ namespace TorriBex.Views
                 }
                 catch (Exception ex)
                 {
+                    CustomMessageBox.Show("حدث خطأ أثناء فتح الموعد: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }).Execute(null);
         }

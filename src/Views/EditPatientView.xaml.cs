@@ -400,13 +400,12 @@ namespace TorriBex.Views
                                 try { File.Delete(StorageManager.GetAnalysisPath(p.PatientGuid)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
                                 
                                 // Delete the OLD Fallback file (Only the file, keep the Guid folder intact)
-                                if (!string.IsNullOrEmpty(p.PatientIdNumber))
+                                if (!string.IsNullOrEmpty(_patient.PatientIdNumber))
                                 {
-                                    // This is the fallback file keyed by ID number. It uses
-                                    // p.PatientIdNumber as already updated above, which on a full
-                                    // licence may be the newly typed ID rather than the stored
-                                    // one.
-                                    try { File.Delete(StorageManager.GetOldAnalysisPath(p.PatientIdNumber)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
+                                    // This is the fallback file keyed by ID number. It uses the
+                                    // stored ID from the snapshot, since p.PatientIdNumber may
+                                    // already hold a newly typed ID on a full licence.
+                                    try { File.Delete(StorageManager.GetOldAnalysisPath(_patient.PatientIdNumber)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
                                 }
                                 
                                 if (!string.IsNullOrEmpty(p.CephImagePath))
@@ -451,11 +450,12 @@ namespace TorriBex.Views
                                 try { File.Delete(StorageManager.GetToothLabelsPath(p.PatientGuid)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
                                 
                                 // Delete old tooth_labels from fallback folders only (keep Guid folder intact)
-                                if (!string.IsNullOrEmpty(p.PatientIdNumber))
+                                if (!string.IsNullOrEmpty(_patient.PatientIdNumber))
                                 {
                                     // Only the old tooth_labels file is removed from the ID-keyed
-                                    // fallback location. The folder itself is left in place.
-                                    try { File.Delete(StorageManager.GetOldToothLabelsPath(p.PatientIdNumber)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
+                                    // fallback location, under the stored ID as above. The folder
+                                    // itself is left in place.
+                                    try { File.Delete(StorageManager.GetOldToothLabelsPath(_patient.PatientIdNumber)); } catch (Exception ex) { App.Logger?.LogError(ex, "Handled exception"); }
                                 }
                             }
                             p.Model3DPath = newModel3dPath;

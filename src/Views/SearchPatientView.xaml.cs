@@ -12,6 +12,7 @@ namespace TorriBex.Views
         private readonly MainWindow _mainWindow;
         private readonly PatientService _patientService;
         private System.Windows.Threading.DispatcherTimer _searchTimer;
+        private bool _isSearching;
 
         /// <summary>
         /// The service is set before the try so it is assigned even when InitializeComponent
@@ -43,12 +44,18 @@ namespace TorriBex.Views
 
         private async void SearchTimer_Tick(object? sender, EventArgs e)
         {
+            // While an earlier search is still running the timer is left running, so the newer
+            // text is searched on a later tick, after it; an older search finishing last can
+            // then no longer leave its results in the grid.
+            if (_isSearching) return;
             // Stop first so one pause in typing gives one query; if the timer kept running, a slow
             // load would be started again every 300 ms with the same text.
             _searchTimer.Stop();
             // Reads the box at tick time rather than at key time, so the search always uses the
             // text as it stood when typing paused.
+            _isSearching = true;
             await LoadPatientsAsync(txtSearch.Text);
+            _isSearching = false;
         }
 
         private async void SearchPatientView_Loaded(object sender, RoutedEventArgs e)
@@ -60,8 +67,9 @@ namespace TorriBex.Views
         {
             if (_searchTimer != null)
             {
-                // Only the Tick handler is removed; the timer itself is not stopped here, so a
-                // tick already pending can still fire after unload.
+                // The timer is stopped too, so it does not keep ticking, held by the dispatcher,
+                // after unload.
+                _searchTimer.Stop();
                 _searchTimer.Tick -= SearchTimer_Tick;
             }
             // Unhooking Loaded means a view that is unloaded and shown again will not reload the
