@@ -924,7 +924,7 @@ namespace TorriBex.Services
                 TreatmentPlan = treatmentPlan,
                 ExpectedDuration = expectedDuration,
                 PhysicianNotes = physicianNotes,
-                ReportDate = reportDate ?? DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm")
+                ReportDate = reportDate ?? DateTime.Now.ToString("yyyy/MM/dd HH:mm")
             };
         }
     }

@@ -62,9 +62,9 @@ public partial class ReportWindow : Window
         RunAge.Text = string.IsNullOrWhiteSpace(patient.Age) ? "—" : patient.Age;
         RunGender.Text = string.IsNullOrWhiteSpace(patient.Gender) ? "—" : patient.Gender;
         RunPhone.Text = string.IsNullOrWhiteSpace(patient.PhoneNumber) ? "—" : patient.PhoneNumber;
-        // The report date is taken in UTC at construction, not in local time, and later goes into
+        // The report date is taken in the clinic's local time at construction, and later goes into
         // the PDF as this same text.
-        RunReportDate.Text = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm");
+        RunReportDate.Text = DateTime.Now.ToString("yyyy/MM/dd HH:mm");
 
         MeasurementsGrid.ItemsSource = results;
         Bind3DMetrics(model3DMetrics);
