@@ -856,6 +856,8 @@ namespace TorriBex.Services
                 Path.GetTempPath(),
                 $"ElvavoReport_{Guid.NewGuid():N}.pdf");
 
+            // Set once the file is handed to a handler that may not have read it yet.
+            bool keepFile = false;
             try
             {
                 // The file must exist on disk before the process starts, because the shell print
@@ -878,19 +880,18 @@ namespace TorriBex.Services
                     psi.Arguments = $"\"{printerName.Replace("\"", string.Empty)}\"";
                 }
 
-                // Process.Start returns null when the shell reuses an existing handler process,
-                // hence the null-conditional; the wait is capped at 5000 ms so a viewer that stays
-                // open cannot block the caller forever. Once the wait ends, the finally block
-                // deletes the temp file, so a handler that has not yet opened it by then may find
-                // it gone.
+                // Process.Start returns null when the shell reuses an existing handler process;
+                // the wait is capped at 5000 ms so a viewer that stays open cannot block the caller
+                // forever. Unless the handler has exited within the wait, it may not have read the
+                // file yet, so the temp file is then left for the OS to purge.
                 using var proc = Process.Start(psi);
                 // Wait up to 5 seconds for the print job to be accepted
-                proc?.WaitForExit(5000);
+                keepFile = proc == null || !proc.WaitForExit(5000);
             }
             finally
             {
                 // Clean up the temporary PDF
-                if (File.Exists(tempFile))
+                if (!keepFile && File.Exists(tempFile))
                 {
                     // A delete failure is swallowed so that it cannot hide an exception thrown
                     // from the try block or fail a print that was already handed off.
