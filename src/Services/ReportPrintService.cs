@@ -85,11 +85,13 @@ public static partial class ReportPrintService
                 pixelHeight = MaxBitmapPixels;
             }
 
+            // The dpi follows the render scale (pixels = DIP × dpi / 96), so reduced-scale content
+            // still fits the bitmap whole.
             var fullBitmap = new RenderTargetBitmap(
                 pixelWidth,
                 pixelHeight,
-                PrintDpi,
-                PrintDpi,
+                ScreenDpi * renderScale,
+                ScreenDpi * renderScale,
                 PixelFormats.Pbgra32);
             fullBitmap.Render(printRoot);
 
@@ -142,7 +144,8 @@ public static partial class ReportPrintService
                 pixelHeight = MaxBitmapPixels;
             }
 
-            var fullBitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, PrintDpi, PrintDpi, PixelFormats.Pbgra32);
+            // At 96 dpi one DIP of the visual below is one pixel, so it is drawn in pixel units.
+            var fullBitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, ScreenDpi, ScreenDpi, PixelFormats.Pbgra32);
             var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
@@ -153,8 +156,8 @@ public static partial class ReportPrintService
                 
                 dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, pixelWidth, pixelHeight));
                 
-                // Render original visual into a temporary bitmap
-                var tempBitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, PrintDpi, PrintDpi, PixelFormats.Pbgra32);
+                // Render original visual into a temporary bitmap, its dpi following the render scale
+                var tempBitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, ScreenDpi * renderScale, ScreenDpi * renderScale, PixelFormats.Pbgra32);
                 tempBitmap.Render(printRoot);
                 dc.DrawImage(tempBitmap, new Rect(0, 0, pixelWidth, pixelHeight));
             }
