@@ -52,10 +52,10 @@ public static partial class ReportPrintService
         try
         {
             state.ApplyForPrint(contentWidth);
-            PrepareExpandableControls(printRoot);
-            // Flow is forced to left-to-right for printing. Restore resets only the root element's
-            // flow, not the flow of its children.
-            ApplyFlowDirectionLeftToRight(printRoot);
+            PrepareExpandableControls(printRoot, state);
+            // Flow is forced to left-to-right for printing; the state keeps each element's own
+            // flow value so that Restore puts it back.
+            ApplyFlowDirectionLeftToRight(printRoot, state);
 
             printRoot.UpdateLayout();
             // The element is measured with unbounded height so it reports its full content height
@@ -124,7 +124,7 @@ public static partial class ReportPrintService
         try
         {
             state.ApplyForPrint(contentWidth);
-            PrepareExpandableControls(printRoot);
+            PrepareExpandableControls(printRoot, state);
 
             printRoot.UpdateLayout();
             printRoot.Measure(new Size(contentWidth, double.PositiveInfinity));
@@ -291,10 +291,11 @@ public static partial class ReportPrintService
 
     private static int ClampBitmapSize(int value) => Math.Max(1, value);
 
-    private static void PrepareExpandableControls(DependencyObject root)
+    private static void PrepareExpandableControls(DependencyObject root, PrintElementState state)
     {
         if (root is DataGrid dg)
         {
+            state.SaveLocalValue(dg, FrameworkElement.HeightProperty);
             dg.UpdateLayout();
             // A grid or text box that has not been laid out falls back to a width of 698 before it
             // is measured.
@@ -312,12 +313,13 @@ public static partial class ReportPrintService
             tb.Measure(new Size(w2, double.PositiveInfinity));
             double desired = Math.Max(tb.MinHeight, tb.DesiredSize.Height);
             // A TextBox grows to fit its text but is capped at a height of 300.
+            state.SaveLocalValue(tb, FrameworkElement.HeightProperty);
             tb.Height = Math.Min(desired, 300);
         }
 
         int childCount = VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < childCount; i++)
-            PrepareExpandableControls(VisualTreeHelper.GetChild(root, i));
+            PrepareExpandableControls(VisualTreeHelper.GetChild(root, i), state);
     }
 
     private static void RestoreExpandableControls(DependencyObject root)
@@ -325,7 +327,7 @@ public static partial class ReportPrintService
         if (root is DataGrid dg)
         {
             // Clearing the value, rather than setting a number, returns the Height property to its
-            // style or default value.
+            // style or default value; an explicit height it had is put back by the print state.
             dg.ClearValue(FrameworkElement.HeightProperty);
         }
         if (root is TextBox tb)
@@ -337,14 +339,17 @@ public static partial class ReportPrintService
             RestoreExpandableControls(VisualTreeHelper.GetChild(root, i));
     }
 
-    private static void ApplyFlowDirectionLeftToRight(DependencyObject root)
+    private static void ApplyFlowDirectionLeftToRight(DependencyObject root, PrintElementState state)
     {
         if (root is FrameworkElement fe)
+        {
+            state.SaveLocalValue(fe, FrameworkElement.FlowDirectionProperty);
             fe.FlowDirection = FlowDirection.LeftToRight;
+        }
 
         int childCount = VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < childCount; i++)
-            ApplyFlowDirectionLeftToRight(VisualTreeHelper.GetChild(root, i));
+            ApplyFlowDirectionLeftToRight(VisualTreeHelper.GetChild(root, i), state);
     }
 
     private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
@@ -365,6 +370,10 @@ public static partial class ReportPrintService
         private readonly Thickness _margin;
         private readonly ScrollViewer? _scrollViewer;
         private readonly double? _scrollHeight;
+        private readonly ScrollBarVisibility _verticalScroll;
+        private readonly ScrollBarVisibility _horizontalScroll;
+        // Local values replaced for printing (flow, heights); UnsetValue marks a property without one.
+        private readonly List<(DependencyObject Target, DependencyProperty Property, object Value)> _localValues = new();
 
         private PrintElementState(FrameworkElement element)
         {
@@ -374,10 +383,17 @@ public static partial class ReportPrintService
             _margin = element.Margin;
             _scrollViewer = FindAncestor<ScrollViewer>(element);
             if (_scrollViewer != null)
+            {
                 _scrollHeight = _scrollViewer.Height;
+                _verticalScroll = _scrollViewer.VerticalScrollBarVisibility;
+                _horizontalScroll = _scrollViewer.HorizontalScrollBarVisibility;
+            }
         }
 
         public static PrintElementState Capture(FrameworkElement element) => new(element);
+
+        public void SaveLocalValue(DependencyObject target, DependencyProperty property) =>
+            _localValues.Add((target, property, target.ReadLocalValue(property)));
 
         public void ApplyForPrint(double contentWidth)
         {
@@ -401,16 +417,23 @@ public static partial class ReportPrintService
 
             if (_scrollViewer != null)
             {
-                // Scroll bars are set back to Auto rather than to the values they had before
-                // printing.
-                _scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-                _scrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
+                // Scroll bars are set back to the values they had before printing.
+                _scrollViewer.VerticalScrollBarVisibility = _verticalScroll;
+                _scrollViewer.HorizontalScrollBarVisibility = _horizontalScroll;
                 // The stored height is reapplied only if it was an explicit number; otherwise the
                 // value is cleared.
                 if (_scrollHeight.HasValue && !double.IsNaN(_scrollHeight.Value))
                     _scrollViewer.Height = _scrollHeight.Value;
                 else
                     _scrollViewer.ClearValue(FrameworkElement.HeightProperty);
+            }
+
+            foreach (var (target, property, value) in _localValues)
+            {
+                if (value == DependencyProperty.UnsetValue)
+                    target.ClearValue(property);
+                else
+                    target.SetValue(property, value);
             }
         }
     }
