@@ -46,7 +46,7 @@ public sealed class Model3DReportIntegrator
                 ArchName = "Upper Arch",
                 ArchLength = upperArchLength,
                 TotalTeethWidth = upperTotalWidth,
-                Discrepancy = upperArchLength - upperTotalWidth,
+                Discrepancy = upperArchLength > 0 ? upperArchLength - upperTotalWidth : 0,
                 TeethWidthsFound = upperFound,
                 TeethWidthsExpected = UpperPremolarToPremolarFdi.Length,
             };
@@ -56,7 +56,7 @@ public sealed class Model3DReportIntegrator
                 ArchName = "Lower Arch",
                 ArchLength = lowerArchLength,
                 TotalTeethWidth = lowerTotalWidth,
-                Discrepancy = lowerArchLength - lowerTotalWidth,
+                Discrepancy = lowerArchLength > 0 ? lowerArchLength - lowerTotalWidth : 0,
                 TeethWidthsFound = lowerFound,
                 TeethWidthsExpected = LowerPremolarToPremolarFdi.Length,
             };
@@ -144,7 +144,7 @@ public sealed class Model3DReportIntegrator
         sb.AppendLine(
             $"• {row.ArchName} (teeth {toothRange}): arch {row.ArchLength:F2} mm, " +
             $"teeth width {row.TotalTeethWidth:F2} mm ({row.TeethCountDisplay}), " +
-            $"discrepancy {row.Discrepancy:F1} mm");
+            $"discrepancy {row.DiscrepancyDisplay} mm");
     }
 
     /// <summary>
@@ -163,15 +163,15 @@ public sealed class Model3DReportIntegrator
         public int TeethWidthsExpected { get; init; } = 10;
 
         /// <summary>
-        /// Either measurement above zero counts. A row with neither has Discrepancy 0 and is left
-        /// out of plans and report lines.
+        /// Either measurement above zero counts. A row with neither is left out of plans and report
+        /// lines. A row without an arch length has Discrepancy 0, shown as "—", and no plan.
         /// </summary>
         public bool HasMeasurements => ArchLength > 0 || TotalTeethWidth > 0;
         public bool IsDiscrepancyNegative => Discrepancy < 0;
 
         public string ArchLengthDisplay => ArchLength > 0 ? $"{ArchLength:F2}" : "—";
         public string TotalTeethWidthDisplay => TotalTeethWidth > 0 ? $"{TotalTeethWidth:F2}" : "—";
-        public string DiscrepancyDisplay => HasMeasurements ? $"{Discrepancy:F1}" : "—";
+        public string DiscrepancyDisplay => ArchLength > 0 ? $"{Discrepancy:F1}" : "—";
         public string TeethCountDisplay => $"{TeethWidthsFound}/{TeethWidthsExpected}";
     }
 
@@ -341,8 +341,9 @@ public sealed class Model3DReportIntegrator
 
         void AddJawPlan(ArchCastRow row)
         {
-            // Jaws without measurements contribute no modality, narrative or duration.
-            if (!row.HasMeasurements) return;
+            // Jaws without measurements, or without an arch length to set the widths against,
+            // contribute no modality, narrative or duration.
+            if (!row.HasMeasurements || row.ArchLength <= 0) return;
 
             var plan = BuildSingleArchTreatmentPlan(row.Discrepancy);
             modalities.Add(plan.Modality);
@@ -409,7 +410,7 @@ public sealed class Model3DReportIntegrator
 
     /// <summary>
     /// A negative discrepancy means the teeth need more room than the arch provides. Bands: below
-    /// −5.0 and between −5.0 and −4.5 give extraction, −4.5 to −1.0 gives IPR, −1.0 to 0 gives
+    /// −5.0 and from −5.0 up to −4.5 give extraction, −4.5 to −1.0 gives IPR, above −1.0 up to 0 gives
     /// minimal IPR, and above 0 gives space closure. The bands do not overlap, so the order of
     /// checks does not change the result.
     /// </summary>
@@ -444,7 +445,7 @@ public sealed class Model3DReportIntegrator
                 "Consider first-premolar extraction on this arch.");
         }
 
-        if (archDiscrepancy >= -1.0 && archDiscrepancy <= 0.0)
+        if (archDiscrepancy > -1.0 && archDiscrepancy <= 0.0)
         {
             return (
                 "Case Review / Minimal IPR",

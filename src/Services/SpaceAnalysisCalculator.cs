@@ -23,12 +23,13 @@ namespace TorriBex.Services
             /// in mm. Zero when no per-tooth measurements are recorded.</summary>
             public double RequiredMm { get; init; }
 
-            /// <summary>Available − required, in mm. Zero when not applicable.</summary>
+            /// <summary>Available − required, in mm. Zero when not applicable, that is when
+            /// no arch length is available.</summary>
             public double DiscrepancyMm
             {
                 get
                 {
-                    if (AvailableMm <= 0 && RequiredMm <= 0) return 0;
+                    if (AvailableMm <= 0) return 0;
                     return AvailableMm - RequiredMm;
                 }
             }
@@ -176,6 +177,8 @@ namespace TorriBex.Services
                 if (measurements == null) return lookup;
                 foreach (var m in measurements)
                 {
+                    // An entry without a tooth id is skipped, so the entries after it still load.
+                    if (m?.ToothId == null) continue;
                     string tid = m.ToothId.Trim();
                     if (!lookup.ContainsKey(tid)) lookup[tid] = m.Distance;
                 }

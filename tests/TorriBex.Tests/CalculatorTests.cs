@@ -64,6 +64,12 @@ public class CalculatorTests
         Assert.Equal(8.51, r.Maxillary.RightWidthsByTooth[1]);
         Assert.Equal(6.95, r.Maxillary.LeftWidthsByTooth[5]);
         Assert.Equal((0.0, 12.0, 12.0), (r.Mandibular.RequiredMm, r.Mandibular.AvailableMm, r.Mandibular.DiscrepancyMm));
+
+        // Without the arch file there is no available length, so no discrepancy either.
+        File.Delete(Path.Combine(dir, "arch_measurements.json"));
+        r = SpaceAnalysisCalculator.Analyze(dir);
+        Assert.Equal(widths.Values.Sum(), r.Maxillary.RequiredMm, 6);
+        Assert.Equal((0.0, 0.0), (r.Maxillary.AvailableMm, r.Maxillary.DiscrepancyMm));
     }
 
     [Fact]
@@ -151,6 +157,8 @@ public class CalculatorTests
     [InlineData(69.5, "Case Review / Minimal IPR")]
     [InlineData(70.0, "Case Review / Minimal IPR")]
     [InlineData(70.5, "Space Closure")]
+    // No arch traced: no discrepancy and no plan for the widths alone.
+    [InlineData(0.0, "Case Review")]
     public void IntegratorBandsCoverEveryDiscrepancy(double upperArchLength, string modality)
     {
         // Ten upper teeth of 7 mm (15 to 25) need 70 mm: the discrepancy is the arch length less 70.
@@ -159,7 +167,7 @@ public class CalculatorTests
 
         var metrics = Model3DReportIntegrator.Instance.Analyze(dir);
 
-        Assert.Equal(upperArchLength - 70.0, metrics.Upper.Discrepancy, 9);
+        Assert.Equal(upperArchLength > 0 ? upperArchLength - 70.0 : 0.0, metrics.Upper.Discrepancy, 9);
         Assert.Equal(modality, metrics.TreatmentModality);
     }
 }
