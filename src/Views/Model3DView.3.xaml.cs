@@ -182,8 +182,9 @@ public partial class Model3DView : UserControl
             try
             {
                 // Each data set is written when it holds data and its file is deleted when it is
-                // empty, so a file on disk never outlives a measurement that was undone.
-                await SaveClassificationPointsAsync();
+                // empty, so a file on disk never outlives a measurement that was undone. A failed
+                // write or delete shows its error and keeps the user here with the data unsaved.
+                if (!await SaveClassificationPointsAsync()) return;
 
                 var json = SecurityHelper.SecurePathCombine(_modelFolder, MeasurementsFile);
                 if (_savedMeasurements.Count > 0)
@@ -260,7 +261,11 @@ public partial class Model3DView : UserControl
                 }
                 else if (File.Exists(toothLabelsJson)) File.Delete(toothLabelsJson);
             }
-            catch (Exception) { /* non-fatal: navigation proceeds */ }
+            catch (Exception ex)
+            {
+                txtStatus.Text = "خطأ في الحفظ: " + ex.Message;
+                return;
+            }
 
             // A copy of the classification points is handed over, so later edits in this view do
             // not change what the analysis screen was given.

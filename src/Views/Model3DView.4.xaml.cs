@@ -147,8 +147,9 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 				}
 			}
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			txtStatus.Text += " | خطأ في تحميل تسميات الأسنان: " + ex.Message;
 		}
 		((System.Windows.UIElement)lblToothLabelsWarning).Visibility = ((_manualToothLabels.Count == 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
 	}

@@ -118,10 +118,11 @@ namespace TorriBex.Views
                 item.IsPlaced = true;
                 classificationListBox.Items.Refresh();
                 
-                // حفظ تلقائي
-                _ = SaveClassificationPointsAsync();
-                
                 txtStatus.Text = $"✅ تم وضع {item.DisplayName} بنجاح على {nearestTooth}";
+
+                // حفظ تلقائي
+                // It runs after the status is set, so a failed save replaces it with its error.
+                _ = SaveClassificationPointsAsync();
             }
             else
             {
@@ -270,8 +271,8 @@ namespace TorriBex.Views
                     }
                     else
                     {
-                        await SaveClassificationPointsAsync();
-                        txtStatus.Text = $"✅ تم حفظ {_classificationPoints.Count} نقطة تصنيف بنجاح";
+                        if (await SaveClassificationPointsAsync())
+                            txtStatus.Text = $"✅ تم حفظ {_classificationPoints.Count} نقطة تصنيف بنجاح";
                     }
                 }
                 catch (Exception ex)
@@ -303,8 +304,8 @@ namespace TorriBex.Views
 
             RemoveClassificationVisual(lastKey);
             classificationListBox.Items.Refresh();
-            _ = SaveClassificationPointsAsync();
             txtStatus.Text = $"تم التراجع عن: {item?.DisplayName ?? lastKey}";
+            _ = SaveClassificationPointsAsync();
         }
 
         private void btnClearClassification_Click(object sender, RoutedEventArgs e)
@@ -327,7 +328,11 @@ namespace TorriBex.Views
                     var filePath = TorriBex.Helpers.SecurityHelper.SecurePathCombine(_modelFolder, ClassificationFile);
                     if (File.Exists(filePath)) File.Delete(filePath);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    txtStatus.Text = "خطأ في حذف ملف نقاط التصنيف: " + ex.Message;
+                    return;
+                }
 
                 txtStatus.Text = "تم مسح جميع نقاط التصنيف";
             });
@@ -335,10 +340,10 @@ namespace TorriBex.Views
         }
 
         /// <summary>
-        /// Save errors are swallowed; callers get no sign that the write failed. Points are stored
-        /// by key only, so the undo order is not kept.
+        /// A save error is shown in the status bar and the result is false, so callers do not
+        /// report success. Points are stored by key only, so the undo order is not kept.
         /// </summary>
-        private async Task SaveClassificationPointsAsync()
+        private async Task<bool> SaveClassificationPointsAsync()
         {
             try
             {
@@ -347,8 +352,13 @@ namespace TorriBex.Views
                     kvp => new ClassificationPointData { X = kvp.Value.X, Y = kvp.Value.Y, Z = kvp.Value.Z });
                 var json = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });
                 await File.WriteAllTextAsync(filePath, json);
+                return true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                txtStatus.Text = "خطأ في حفظ نقاط التصنيف: " + ex.Message;
+                return false;
+            }
         }
 
         private async Task LoadClassificationPointsAsync()
@@ -380,7 +390,10 @@ namespace TorriBex.Views
                 // visible.
                 txtStatus.Text += $" | تم تحميل {data.Count} نقطة تصنيف";
             }
-            catch { }
+            catch (Exception ex)
+            {
+                txtStatus.Text += " | خطأ في تحميل نقاط التصنيف: " + ex.Message;
+            }
         }
 
         private void viewPort_PreviewMouseDown(object sender, MouseButtonEventArgs e)

@@ -173,11 +173,15 @@ namespace TorriBex.Views
                 if (!File.Exists(path)) return;
 
                 var store = await LoadArchWidthStoreAsync(path);
-                // Only the upper jaw's data is restored here; a stored lower jaw entry is not
-                // drawn.
-                var jawData = store.Maxillary ?? (store.PremolarWidth > 0 || store.MolarWidth > 0
+                // One jaw is restored: the jaw on show (the upper one when both are shown), or the
+                // other jaw when the one on show has no entry. The held points then belong to that
+                // jaw, so a later save writes them back under it.
+                var upperData = store.Maxillary ?? (store.PremolarWidth > 0 || store.MolarWidth > 0
                     ? new JawArchWidthData { PremolarWidth = store.PremolarWidth, MolarWidth = store.MolarWidth }
                     : null);
+                _archWidthJaw = upperData != null && (GetArchWidthTargetJaw() == JawType.Upper || store.Mandibular == null)
+                    ? JawType.Upper : JawType.Lower;
+                var jawData = _archWidthJaw == JawType.Upper ? upperData : store.Mandibular;
                 if (jawData == null) return;
 
                 // A line is drawn only when both points of the pair were saved; width-only entries
@@ -201,7 +205,10 @@ namespace TorriBex.Views
                 UpdateArchWidthUI(store);
                 txtStatus.Text += " | تم إسترجاع بيانات العرض العرضي";
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                txtStatus.Text += " | خطأ في تحميل بيانات العرض العرضي: " + ex.Message;
+            }
         }
 
         private void DrawArchWidthSavedLine(
@@ -336,7 +343,10 @@ namespace TorriBex.Views
 
                 txtStatus.Text += $" | تم إسترجاع بيانات طول القوس";
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                txtStatus.Text += " | خطأ في تحميل بيانات طول القوس: " + ex.Message;
+            }
         }
 
         // --- تحميل جميع القياسات المحفوظة من الملف ---
@@ -404,7 +414,10 @@ namespace TorriBex.Views
                 // load.
                 txtStatus.Text += $" | تم تحميل {list.Count} قياس محفوظ";
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                txtStatus.Text += " | خطأ في تحميل القياسات المحفوظة: " + ex.Message;
+            }
         }
 
         private void UpdateMeasurementListUI()
@@ -495,11 +508,19 @@ namespace TorriBex.Views
                     Cursor = Cursors.Hand,
                     ToolTip = "حذف القياس"
                 };
-                // The delete button removes only the list entry; the 3D visuals for that
-                // measurement stay in the scene.
+                // The delete button removes the list entry together with its four visuals (two
+                // spheres, line, label at i*4, as undo assumes) and its tooth id, so the
+                // parallel lists stay in step.
                 btnDel.Click += (s, _) =>
                 {
-                    _savedMeasurements.Remove(m);
+                    int i = _savedMeasurements.IndexOf(m);
+                    for (int j = Math.Min(i * 4 + 3, _measurementVisuals.Count - 1); j >= i * 4; j--)
+                    {
+                        _rootVisual.Children.Remove(_measurementVisuals[j]);
+                        _measurementVisuals.RemoveAt(j);
+                    }
+                    if (i < _measurementGroupToothIds.Count) _measurementGroupToothIds.RemoveAt(i);
+                    _savedMeasurements.RemoveAt(i);
                     UpdateMeasurementListUI();
                 };
 
