@@ -57,11 +57,14 @@ namespace TorriBex.Services
                 }
 
                 string json = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });
-                // Any failure in building or writing the file is swallowed, so the caller gets no
-                // sign that nothing was saved.
+                // Any failure in building or writing the file reaches the caller, so it can tell
+                // the user that nothing was saved.
                 await File.WriteAllTextAsync(analysisPath, json);
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                throw;
+            }
         }
 
         /// <summary>تحميل بيانات التحليل المخزنة وإرجاع كائن يحتوي على إعدادات الرسم ونقاط التحديد.</summary>
@@ -141,7 +144,11 @@ namespace TorriBex.Services
                 string json = JsonSerializer.Serialize(dict, new JsonSerializerOptions { WriteIndented = true });
                 await File.WriteAllTextAsync(path, json);
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A failed write reaches the caller rather than passing as saved.
+                throw;
+            }
         }
 
         /// <summary>تحميل إحداثيات علامات الأسنان ثلاثية الأبعاد.</summary>
