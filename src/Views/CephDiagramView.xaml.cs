@@ -428,8 +428,9 @@ namespace TorriBex.Views
             if (actualWidth <= 0 || actualHeight <= 0) return;
 
             // This fits the whole image into the grid while keeping its aspect ratio. For a
-            // 2000×1500 image in an 800×900 grid, Min(0.4, 0.6) gives 0.4.
-            _fitScale = Math.Min(actualWidth / imgCeph.Source.Width, actualHeight / imgCeph.Source.Height);
+            // 2000×1500 image in an 800×900 grid, Min(0.4, 0.6) gives 0.4. The sizes are the
+            // bitmap's pixel sizes, the unit TransformContainer is sized in.
+            _fitScale = Math.Min(actualWidth / ImageWidth, actualHeight / ImageHeight);
             UpdateTransform();
         }
 
@@ -623,15 +624,22 @@ namespace TorriBex.Views
                         foreach (var prop in doc.RootElement.EnumerateObject())
                         {
                             var key = prop.Name;
-                            // Every existing entry (landmarks, calibration points and settings
-                            // such as __TiltAngle__, __PixelsPerMm__ and __CalibrationMm__) is
-                            // copied through, and custom points are replaced. Clone keeps each
-                            // value after the document is disposed.
+                            // Every existing entry (calibration points and settings such as
+                            // __TiltAngle__, __PixelsPerMm__ and __CalibrationMm__) is copied
+                            // through. Custom points and landmarks (the plain two-element keys
+                            // read on load) come from memory below, so points cleared on screen
+                            // stay cleared. Clone keeps each value after the document is disposed.
                             if (key == "__CustomPoints__") continue;
+                            if (!key.StartsWith("__") && prop.Value.ValueKind == JsonValueKind.Array && prop.Value.GetArrayLength() == 2) continue;
                             data[key] = prop.Value.Clone();
                         }
                     }
                     catch { }
+                }
+
+                foreach (var kvp in _landmarkPlacements)
+                {
+                    data[kvp.Key] = new double[] { kvp.Value.X, kvp.Value.Y };
                 }
 
                 var pointsList = new List<object>();
