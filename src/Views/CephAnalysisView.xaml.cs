@@ -370,6 +370,12 @@ namespace TorriBex.Views
         private void btnResults_Click(object sender, RoutedEventArgs e)
         {
             var command = new AsyncRelayCommand(async () => {
+                if (_patient == null)
+                {
+                    CustomMessageBox.Show("الرجاء فتح ملف مريض أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+
                 try
                 {
                     string json = BuildAnalysisJson();
@@ -380,7 +386,7 @@ namespace TorriBex.Views
                         _patient.PatientGuid = Guid.NewGuid();
                         await _patientService.EnsurePatientHasGuidAsync(_patient.Id);
                     }
-                    await _patientService.UpdateAnalysisDataAsync(_patient.PatientGuid, json, AnalysisType.Ceph);
+                    var updateResult = await _patientService.UpdateAnalysisDataAsync(_patient.PatientGuid, json, AnalysisType.Ceph);
                     string path = StorageManager.GetAnalysisPath(_patient.PatientGuid);
                     string? directory = System.IO.Path.GetDirectoryName(path);
                     if (directory != null)
@@ -388,12 +394,19 @@ namespace TorriBex.Views
                         Directory.CreateDirectory(directory);
                     }
                     // The same JSON goes to both the database and the analysis file; if either
-                    // write throws, the catch below swallows it and navigation still happens.
+                    // write fails, the catch below shows the error and the results page is not
+                    // opened with stale data.
                     await File.WriteAllTextAsync(path, json);
+                    if (!updateResult.Success)
+                        throw new InvalidOperationException(updateResult.Error.ToString());
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    CustomMessageBox.Show("حدث خطأ أثناء الحفظ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
-                // Navigation runs whether or not the save above succeeded.
+                // Navigation runs only once the save above succeeded.
                 _mainWindow.NavigateToResults(_patient);
             });
             command.Execute(null);
@@ -568,8 +581,9 @@ namespace TorriBex.Views
             if (viewWidth <= 0 || viewHeight <= 0) return;
 
             // The smaller of the two ratios fits the whole image in the view without cropping.
-            // Example: an 800×600 view and a 2000×1000 image give min(0.4, 0.6) = 0.4.
-            _fitScale = Math.Min(viewWidth / imgCeph.Source.Width, viewHeight / imgCeph.Source.Height);
+            // Example: an 800×600 view and a 2000×1000 image give min(0.4, 0.6) = 0.4. The
+            // container's pixel size is used, the unit the image is laid out in.
+            _fitScale = Math.Min(viewWidth / TransformContainer.Width, viewHeight / TransformContainer.Height);
             UpdateTransform();
         }
 
