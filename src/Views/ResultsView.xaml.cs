@@ -596,7 +596,8 @@ namespace TorriBex.Views
                     StrokeThickness = 1.5,
                     Opacity = 0.7,
                     Tag = "landmark",
-                    RenderTransformOrigin = new Point(0.5, 0.5)
+                    RenderTransformOrigin = new Point(0.5, 0.5),
+                    RenderTransform = new ScaleTransform(1.0 / (_fitScale * _scale), 1.0 / (_fitScale * _scale))
                 };
                 OverlayCanvas.Children.Add(dot);
                 // The 3-unit offset is half the 6-unit size, which centres the dot on the
@@ -1343,7 +1344,8 @@ namespace TorriBex.Views
                 Stroke = Brushes.Black,
                 StrokeThickness = 1,
                 Tag = "measure",
-                RenderTransformOrigin = new Point(0.5, 0.5)
+                RenderTransformOrigin = new Point(0.5, 0.5),
+                RenderTransform = new ScaleTransform(1.0 / (_fitScale * _scale), 1.0 / (_fitScale * _scale))
             };
             OverlayCanvas.Children.Add(dot);
             // The 3.5-unit offset is half the 7-unit size, which centres the dot on the point.
@@ -1549,7 +1551,7 @@ namespace TorriBex.Views
             var group = new TransformGroup();
 
             // The group is rebuilt on every call, with the rotation first. Here the rotation is
-            // about the origin; ApplyTiltTransform later finds it and sets its centre.
+            // about the origin; ApplyTiltTransform below finds it and sets its centre.
             if (_tiltAngle != 0)
             {
                 group.Children.Add(new RotateTransform(_tiltAngle));
@@ -1560,6 +1562,7 @@ namespace TorriBex.Views
             group.Children.Add(new TranslateTransform(_offset.X, _offset.Y));
 
             TransformContainer.RenderTransform = group;
+            ApplyTiltTransform();
 
             // Counter-scales the tagged landmark and measurement dots so they keep a constant
             // on-screen size as the image is zoomed. Other overlay elements scale with the image.
