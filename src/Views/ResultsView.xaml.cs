@@ -65,6 +65,10 @@ namespace TorriBex.Views
             bitmap.Freeze();
 
             CephImage.Source = bitmap;
+            // The container is sized in bitmap pixels, the unit of the landmarks and the tilt
+            // centre, whatever DPI the file declares.
+            TransformContainer.Width = bitmap.PixelWidth;
+            TransformContainer.Height = bitmap.PixelHeight;
             // The fit scale and tilt are applied once the image enters the visual tree, when
             // ImageGrid has a real size.
             CephImage.Loaded += CephImage_Loaded;
@@ -82,7 +86,7 @@ namespace TorriBex.Views
             {
                 // Fit-to-view is the smaller of the two ratios, so the whole image is visible. For
                 // example, an 800×600 view and a 1600×1000 image give min(0.5, 0.6) = 0.5.
-                _fitScale = Math.Min(vw / CephImage.Source.Width, vh / CephImage.Source.Height);
+                _fitScale = Math.Min(vw / TransformContainer.Width, vh / TransformContainer.Height);
                 UpdateTransform();
             }
         }
@@ -1585,7 +1589,7 @@ namespace TorriBex.Views
             double vw = ImageGrid.ActualWidth;
             double vh = ImageGrid.ActualHeight;
             if (vw <= 0 || vh <= 0) return;
-            _fitScale = Math.Min(vw / CephImage.Source.Width, vh / CephImage.Source.Height);
+            _fitScale = Math.Min(vw / TransformContainer.Width, vh / TransformContainer.Height);
             UpdateTransform();
         }
 
