@@ -340,7 +340,7 @@ namespace TorriBex.Views
                 try
                 {
                     // Check for duplicate ID number across all patients (excluding self)
-                    if (await _patientService.IsPatientIdNumberTakenAsync(txtPatientId.Text, _patient.Id))
+                    if (await _patientService.IsPatientIdNumberTakenAsync(txtPatientId.Text.Trim(), _patient.Id))
                     {
                         CustomMessageBox.Show("رقم المريض التعريفي موجود مسبقاً. الرجاء استخدام رقم فريد.", "رقم مكرر", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -378,10 +378,10 @@ namespace TorriBex.Views
                             }
                             else
                             {
-                                p.PatientName = txtPatientName.Text;
-                                p.PatientIdNumber = txtPatientId.Text;
-                                p.PhoneNumber = txtPhone.Text;
-                                p.Age = txtAge.Text;
+                                p.PatientName = txtPatientName.Text.Trim();
+                                p.PatientIdNumber = txtPatientId.Text.Trim();
+                                p.PhoneNumber = txtPhone.Text.Trim();
+                                p.Age = txtAge.Text.Trim();
                             }
                             // A missing selection is stored as an empty string, not null.
                             p.Gender = cmbGender.SelectedItem?.ToString() ?? "";

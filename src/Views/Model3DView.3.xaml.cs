@@ -183,8 +183,9 @@ public partial class Model3DView : UserControl
             {
                 // Each data set is written when it holds data and its file is deleted when it is
                 // empty, so a file on disk never outlives a measurement that was undone. A failed
-                // write or delete shows its error and keeps the user here with the data unsaved.
-                if (!await SaveClassificationPointsAsync()) return;
+                // write or delete is shown to the user before the analysis screen opens.
+                if (!await SaveClassificationPointsAsync())
+                    CustomMessageBox.Show(txtStatus.Text, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
 
                 var json = SecurityHelper.SecurePathCombine(_modelFolder, MeasurementsFile);
                 if (_savedMeasurements.Count > 0)
@@ -263,8 +264,7 @@ public partial class Model3DView : UserControl
             }
             catch (Exception ex)
             {
-                txtStatus.Text = "خطأ في الحفظ: " + ex.Message;
-                return;
+                CustomMessageBox.Show("خطأ في الحفظ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             // A copy of the classification points is handed over, so later edits in this view do

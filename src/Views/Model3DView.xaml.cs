@@ -122,8 +122,8 @@ namespace TorriBex.Views
         private Point3D? _archWidthPremolarP2 = null;
         private Point3D? _archWidthMolarP1 = null;
         private Point3D? _archWidthMolarP2 = null;
-        // The jaw the held arch-width points were measured on; the values loaded on open are the
-        // Maxillary ones.
+        // The jaw the held arch-width points were measured on, or the jaw whose saved values were
+        // loaded on open.
         private JawType _archWidthJaw = JawType.Upper;
         public double PremolarWidth { get; private set; }
         public double MolarWidth { get; private set; }

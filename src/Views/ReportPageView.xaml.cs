@@ -40,9 +40,9 @@ namespace TorriBex.Views
             RunAge.Text = string.IsNullOrWhiteSpace(patient.Age) ? "—" : patient.Age;
             RunGender.Text = string.IsNullOrWhiteSpace(patient.Gender) ? "—" : patient.Gender;
             RunPhone.Text = string.IsNullOrWhiteSpace(patient.PhoneNumber) ? "—" : patient.PhoneNumber;
-            // The time is taken in UTC, not local time, and this exact text is the date passed to
-            // the PDF.
-            RunReportDate.Text = System.DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm");
+            // The time is taken in the clinic's local time, and this exact text is the date passed
+            // to the PDF.
+            RunReportDate.Text = System.DateTime.Now.ToString("yyyy/MM/dd HH:mm");
 
             MeasurementsGrid.ItemsSource = results;
             Bind3DMetrics(model3DMetrics);
