@@ -57,8 +57,8 @@ namespace TorriBex.Views
         {
             InitializeComponent();
             _modelFolder = modelFolder;
-            // The handler is attached here and never detached, so the view recalculates and
-            // re-reads the file on every language switch.
+            // The handler is detached on Unloaded and attached again on Loaded, so only a shown
+            // view recalculates and re-reads the file on a language switch.
             TranslationManager.Instance.LanguageChanged += OnLangChanged;
             // The first call fills the texts and values, so construction already performs the file
             // read.
@@ -66,11 +66,23 @@ namespace TorriBex.Views
             // The gauge's parent has no width before layout, so the gauge is positioned again
             // once the view is loaded.
             Loaded += BoltonAnalysisView_Loaded;
+            Unloaded += BoltonAnalysisView_Unloaded;
         }
 
         private void BoltonAnalysisView_Loaded(object sender, RoutedEventArgs e)
         {
             UpdateGauge(_anteriorRatio, _antNormalLow, _antNormalHigh);
+            // Removing first keeps the handler from being attached twice.
+            TranslationManager.Instance.LanguageChanged -= OnLangChanged;
+            TranslationManager.Instance.LanguageChanged += OnLangChanged;
+        }
+
+        /// <summary>
+        /// The singleton would otherwise keep every closed view alive and updating.
+        /// </summary>
+        private void BoltonAnalysisView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            TranslationManager.Instance.LanguageChanged -= OnLangChanged;
         }
 
         private void OnLangChanged()

@@ -90,13 +90,28 @@ namespace TorriBex.Views
             this.txtSiInput.TextChanged += OnInputsChanged;
             this.cmbProbability.SelectionChanged += OnInputsChanged;
             this.Unloaded += MoyersAnalysisView_Unloaded;
+            this.Loaded += MoyersAnalysisView_Loaded;
         }
         
         private void OnInputsChanged(object sender, RoutedEventArgs e) => Calculate();
+
+        /// <summary>
+        /// A view that is unloaded and shown again (e.g. a tab switch) attaches the handlers that
+        /// Unloaded removed; removing first keeps them from being attached twice.
+        /// </summary>
+        private void MoyersAnalysisView_Loaded(object sender, RoutedEventArgs e)
+        {
+            this.txtSiInput.TextChanged -= OnInputsChanged;
+            this.txtSiInput.TextChanged += OnInputsChanged;
+            this.cmbProbability.SelectionChanged -= OnInputsChanged;
+            this.cmbProbability.SelectionChanged += OnInputsChanged;
+            this.Unloaded -= MoyersAnalysisView_Unloaded;
+            this.Unloaded += MoyersAnalysisView_Unloaded;
+        }
         
         /// <summary>
-        /// Unsubscribing on unload releases the control's own handlers; it is not re-subscribed if
-        /// the view is loaded again.
+        /// Unsubscribing on unload releases the control's own handlers; Loaded attaches them again
+        /// if the view is shown again.
         /// </summary>
         private void MoyersAnalysisView_Unloaded(object sender, RoutedEventArgs e)
         {

@@ -293,8 +293,8 @@ namespace TorriBex.Views
 
         /// <summary>
         /// Returns the midpoint of the axis-aligned bounds of every mesh position in both jaw
-        /// groups. The bounds use the raw vertex positions; the per-geometry scanner matrix is not
-        /// applied here. If no mesh has any vertices, the result is (0, 0, 0).
+        /// groups. Each position goes through its geometry's transform (the scanner matrix), so
+        /// the bounds match the model as drawn. If no mesh has any vertices, the result is (0, 0, 0).
         /// </summary>
         private Point3D ComputeModelCenter()
         {
@@ -307,8 +307,9 @@ namespace TorriBex.Views
                 {
                     if (child is GeometryModel3D geom && geom.Geometry is MeshGeometry3D mesh)
                     {
-                        foreach (var pos in mesh.Positions)
+                        foreach (var raw in mesh.Positions)
                         {
+                            var pos = geom.Transform.Transform(raw);
                             // The first vertex seeds all six bounds, so starting them at zero
                             // never pulls the box toward the origin.
                             if (first) { xMin = xMax = pos.X; yMin = yMax = pos.Y; zMin = zMax = pos.Z; first = false; continue; }
@@ -325,6 +326,15 @@ namespace TorriBex.Views
 
         private void StartRotation()
         {
+            // The model may finish loading before the view is loaded or after Unloaded has
+            // already fired; the timer then starts only once the view is loaded, so it is never
+            // left running with no Unloaded to stop it.
+            if (!IsLoaded)
+            {
+                Loaded += PatientDetailsView_Loaded;
+                return;
+            }
+
             _rotationTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(30)
@@ -333,6 +343,12 @@ namespace TorriBex.Views
             _rotationTimer.Start();
 
             Unloaded += PatientDetailsView_Unloaded;
+        }
+
+        private void PatientDetailsView_Loaded(object? sender, RoutedEventArgs e)
+        {
+            Loaded -= PatientDetailsView_Loaded;
+            StartRotation();
         }
 
         private void RotationTimer_Tick(object? sender, EventArgs e)

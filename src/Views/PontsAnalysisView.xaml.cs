@@ -42,6 +42,12 @@ namespace TorriBex.Views
         {
             // تحديث الأعمدة بعد أن تأخذ حجمها الطبيعي من الواجهة
             UpdateBars();
+            // A view shown again after Unloaded follows language changes again; removing first
+            // keeps the handlers from being attached twice.
+            TranslationManager.Instance.LanguageChanged -= OnLangChanged;
+            TranslationManager.Instance.LanguageChanged += OnLangChanged;
+            Unloaded -= PontsAnalysisView_Unloaded;
+            Unloaded += PontsAnalysisView_Unloaded;
         }
 
         /// <summary>
@@ -51,9 +57,8 @@ namespace TorriBex.Views
         private void PontsAnalysisView_Unloaded(object? sender, RoutedEventArgs e)
         {
             TranslationManager.Instance.LanguageChanged -= OnLangChanged;
-            // Loaded is detached too, so a view that is unloaded and then shown again does not
-            // redraw its bars on its own; the next LoadAnalysis call does.
-            Loaded -= PontsAnalysisView_Loaded;
+            // Loaded stays attached, so a view that is unloaded and then shown again redraws its
+            // bars and subscribes again.
             Unloaded -= PontsAnalysisView_Unloaded;
         }
 

@@ -22,9 +22,9 @@ namespace TorriBex.Views
             // render already uses the current language.
             LoadAndCalculate(modelFolder);
 
-            // Loaded re-runs the gauge placement once the parent has a real width. Unloaded
-            // removes both handlers, so a view that is unloaded and then shown again no longer
-            // follows language changes or repositions its gauges.
+            // Loaded re-runs the gauge placement once the parent has a real width and subscribes
+            // again what Unloaded removed, so a view that is unloaded and then shown again still
+            // follows language changes and repositions its gauges.
             this.Loaded += SpaceAnalysisView_Loaded;
             this.Unloaded += SpaceAnalysisView_Unloaded;
         }
@@ -32,12 +32,16 @@ namespace TorriBex.Views
         private void SpaceAnalysisView_Loaded(object sender, RoutedEventArgs e)
         {
             UpdateGauges();
+            // Removing first keeps the handlers from being attached twice.
+            TranslationManager.Instance.LanguageChanged -= OnLangChanged;
+            TranslationManager.Instance.LanguageChanged += OnLangChanged;
+            this.Unloaded -= SpaceAnalysisView_Unloaded;
+            this.Unloaded += SpaceAnalysisView_Unloaded;
         }
 
         private void SpaceAnalysisView_Unloaded(object sender, RoutedEventArgs e)
         {
             TranslationManager.Instance.LanguageChanged -= OnLangChanged;
-            this.Loaded -= SpaceAnalysisView_Loaded;
             this.Unloaded -= SpaceAnalysisView_Unloaded;
         }
 
