@@ -341,9 +341,9 @@ public sealed class Model3DReportIntegrator
 
         void AddJawPlan(ArchCastRow row)
         {
-            // Jaws without measurements, or without an arch length to set the widths against,
+            // Jaws without an arch length to set the widths against (with or without widths)
             // contribute no modality, narrative or duration.
-            if (!row.HasMeasurements || row.ArchLength <= 0) return;
+            if (row.ArchLength <= 0) return;
 
             var plan = BuildSingleArchTreatmentPlan(row.Discrepancy);
             modalities.Add(plan.Modality);
