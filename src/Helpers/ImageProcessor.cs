@@ -24,8 +24,7 @@ public static class ImageProcessor
     /// </summary>
     public const double ClipLimit = 2.0;
     /// <summary>
-    /// The tile loops and the LUT array in ApplyClahe are written with a literal 8, so they must
-    /// change together with this value.
+    /// The number of tiles along each side of the image in ApplyClahe.
     /// </summary>
     public const int TileGridSize = 8;
 
@@ -895,7 +894,7 @@ public static class ImageProcessor
         {
             for (int x = 0; x < width; x++)
             {
-                int i = (y * width + x) * 4;
+                int i = (y * width + x) * channels;
                 // Rec. 601 luma weights are applied to R, G and B, which sit at offsets 2, 1 and
                 // 0.
                 grayPixels[y * width + x] = (byte)(inputData[i + 2] * 0.299 + inputData[i + 1] * 0.587 + inputData[i] * 0.114);
@@ -906,11 +905,11 @@ public static class ImageProcessor
         // outside every tile histogram but are still mapped through edge-tile LUTs.
         int tileW = width / TileGridSize;
         int tileH = height / TileGridSize;
-        var tileLuts = new byte[8, 8, 256];
+        var tileLuts = new byte[TileGridSize, TileGridSize, 256];
 
-        for (int tileY = 0; tileY < 8; tileY++)
+        for (int tileY = 0; tileY < TileGridSize; tileY++)
         {
-            for (int tileX = 0; tileX < 8; tileX++)
+            for (int tileX = 0; tileX < TileGridSize; tileX++)
             {
                 int startX = tileX * tileW;
                 int startY = tileY * tileH;
@@ -968,19 +967,19 @@ public static class ImageProcessor
         {
             for (int x = 0; x < width; x++)
             {
-                int ctxX = x * 8 / width;
-                int ctxY = y * 8 / height;
-                ctxX = Math.Min(ctxX, 7);
-                ctxY = Math.Min(ctxY, 7);
+                int ctxX = x * TileGridSize / width;
+                int ctxY = y * TileGridSize / height;
+                ctxX = Math.Min(ctxX, TileGridSize - 1);
+                ctxY = Math.Min(ctxY, TileGridSize - 1);
 
-                int ctx2X = Math.Min(ctxX + 1, 7);
-                int ctx2Y = Math.Min(ctxY + 1, 7);
+                int ctx2X = Math.Min(ctxX + 1, TileGridSize - 1);
+                int ctx2Y = Math.Min(ctxY + 1, TileGridSize - 1);
 
                 // dx and dy are the pixel's fractional position inside its tile cell, from 0 up to
                 // just under 1. They weight the blend toward the tile to the right and the tile
                 // below.
-                double dx = (double)(x * 8 % width) / width;
-                double dy = (double)(y * 8 % height) / height;
+                double dx = (double)(x * TileGridSize % width) / width;
+                double dy = (double)(y * TileGridSize % height) / height;
 
                 byte v00 = tileLuts[ctxY, ctxX, grayPixels[y * width + x]];
                 byte v01 = tileLuts[ctxY, ctx2X, grayPixels[y * width + x]];
@@ -991,7 +990,7 @@ public static class ImageProcessor
                 double bottom = v10 + (v11 - v10) * dx;
                 byte newVal = (byte)(top + (bottom - top) * dy);
 
-                int outI = (y * width + x) * 4;
+                int outI = (y * width + x) * channels;
                 // Scaling R, G and B by the luminance ratio keeps the colour balance while
                 // applying the new brightness.
                 double ratio = (double)newVal / grayPixels[y * width + x];
