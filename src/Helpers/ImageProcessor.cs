@@ -570,8 +570,8 @@ public static class ImageProcessor
                 }
             }
 
-            var wb = new WriteableBitmap((int)cols, (int)rows, 96, 96, PixelFormats.Pbgra32, null);
-            wb.WritePixels(new Int32Rect(0, 0, (int)cols, (int)rows), rgbaData, (int)cols * 4, 0);
+            var wb = new WriteableBitmap(cols, rows, 96, 96, PixelFormats.Pbgra32, null);
+            wb.WritePixels(new Int32Rect(0, 0, cols, rows), rgbaData, cols * 4, 0);
             wb.Freeze();
             return wb;
         }
@@ -954,11 +954,11 @@ public static class ImageProcessor
                 for (int i = 1; i < 256; i++) cdf[i] = cdf[i - 1] + hist[i];
                 // cdf[255] is the tile's total count after redistribution, so the LUT maps onto
                 // the full 0 to 255 range.
-                int cdfMin = cdf[255];
+                int cdfTotal = cdf[255];
 
                 for (int i = 0; i < 256; i++)
                 {
-                    tileLuts[tileY, tileX, i] = (byte)((cdf[i] * 255) / cdfMin);
+                    tileLuts[tileY, tileX, i] = (byte)((cdf[i] * 255) / cdfTotal);
                 }
             }
         }
