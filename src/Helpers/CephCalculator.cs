@@ -217,15 +217,15 @@ public static class CephCalculator
         {
             // The value from GetAngleLines depends on how U1/U1A and N/A are ordered; folding at
             // 90° makes either order give the same acute value.
-            double ln = GetAngleLines(p["U1"], p["U1A"], p["N"], p["A"]);
+            double u1Na = GetAngleLines(p["U1"], p["U1A"], p["N"], p["A"]);
             // Fold obtuse result to acute incisor-protrusion angle
-            if (ln > 90.0) ln = 180.0 - ln;
+            if (u1Na > 90.0) u1Na = 180.0 - u1Na;
 
             // Tolerance 2 is set even though the Normal text shows no range.
             res.Add(new AnalysisResult
             {
                 Name = "U1-NA",
-                Value = ln,
+                Value = u1Na,
                 Normal = "22°", NormalValue = 22, Tolerance = 2,
                 Category = "Dental", Reference = "Steiner",
                 PointIds = new List<string> { "U1", "U1A", "N", "A" }
@@ -328,8 +328,8 @@ public static class CephCalculator
             {
                 // Scalar projection along that line, measured from U6. Example: direction (10,0),
                 // A at x=15, B at x=12 relative to U6, giving 15 − 12 = 3 px.
-                double a1 = ((p["A"].X - p["U6"].X) * dx + (p["A"].Y - p["U6"].Y) * dy) / len;
-                double b1 = ((p["B"].X - p["U6"].X) * dx + (p["B"].Y - p["U6"].Y) * dy) / len;
+                double aProj = ((p["A"].X - p["U6"].X) * dx + (p["A"].Y - p["U6"].Y) * dy) / len;
+                double bProj = ((p["B"].X - p["U6"].X) * dx + (p["B"].Y - p["U6"].Y) * dy) / len;
                 bool isFemale = IsFemale(gender);
                 // The norm is 0 mm for female and −1 mm otherwise, both with ±1 tolerance.
                 double normVal = isFemale ? 0.0 : -1.0;
@@ -337,7 +337,7 @@ public static class CephCalculator
                 res.Add(new AnalysisResult
                 {
                     Name = "Wits Appraisal",
-                    Value = (a1 - b1) / ppMm,
+                    Value = (aProj - bProj) / ppMm,
                     Normal = normStr,
                     NormalValue = normVal,
                     Unit = "mm",
