@@ -121,9 +121,9 @@ public sealed class Model3DReportIntegrator
 
         // Grouping by name keeps the first result per name, so duplicate names do not make
         // ToDictionary throw.
-        var ceph2 = cephResults.GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First());
-        if (ceph2.TryGetValue("ANB", out var anB))
-            sb.AppendLine($"Cephalometric ANB: {anB.Value:F1}°.");
+        var cephByName = cephResults.GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First());
+        if (cephByName.TryGetValue("ANB", out var anb))
+            sb.AppendLine($"Cephalometric ANB: {anb.Value:F1}°.");
 
         sb.AppendLine();
         sb.AppendLine("Treatment Modality (3D discrepancy + cephalometrics):");

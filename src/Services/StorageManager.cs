@@ -71,13 +71,13 @@ namespace TorriBex.Services
             string primary = GetAnalysisPath(patientGuid);
             if (File.Exists(primary)) return primary;
 
-            string old1 = GetOldAnalysisPath(patientIdNumber);
-            if (File.Exists(old1)) return old1;
+            string oldDocumentsPath = GetOldAnalysisPath(patientIdNumber);
+            if (File.Exists(oldDocumentsPath)) return oldDocumentsPath;
 
             if (!string.IsNullOrWhiteSpace(cephImagePath))
             {
-                string old2 = GetOldFallbackPath(cephImagePath);
-                if (File.Exists(old2)) return old2;
+                string oldFallbackPath = GetOldFallbackPath(cephImagePath);
+                if (File.Exists(oldFallbackPath)) return oldFallbackPath;
             }
 
             return primary;   // "وهمي" دائماً — سيُنشأ جديد إذا لم يوجد ملف
