@@ -181,7 +181,7 @@ namespace TorriBex.Helpers
                             // SecurePathCombine and kept only if the file exists. Otherwise the
                             // material stays null and is drawn with the shaded colour.
                             string texPath = SecurityHelper.SecurePathCombine(dir, parts[1]);
-                            if (System.IO.File.Exists(texPath))
+                            if (File.Exists(texPath))
                                 mtlTextures[currentMtl] = texPath;
                         }
                     }

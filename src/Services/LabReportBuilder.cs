@@ -120,7 +120,7 @@ public static class LabReportBuilder
         var modelPath = patient.Model3DPath ?? "";
         // Rows are listed in the order they are added: Bolton, then Ponts, then space, then molar
         // offsets. Each group is skipped when its data is absent.
-        var measurements = new List<TorriBex.Models.AnalysisResult>();
+        var measurements = new List<AnalysisResult>();
 
         // Bolton Ratio
         var measPath = SecurityHelper.SecurePathCombine(modelPath, "measurements.json");
@@ -147,8 +147,8 @@ public static class LabReportBuilder
                     double ratio33 = (sum33mand / sum33max) * 100;
                     double ratio66 = (sum66mand / sum66max) * 100;
 
-                    measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Bolton Anterior Ratio", Value = ratio33, Normal = "75.55 - 78.85", NormalValue = 77.2, Tolerance = 1.6, Unit = "%", Category = "Odontometric" });
-                    measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Bolton Overall Ratio", Value = ratio66, Normal = "89.39 - 93.21", NormalValue = 91.3, Tolerance = 1.9, Unit = "%", Category = "Odontometric" });
+                    measurements.Add(new AnalysisResult { Name = "Bolton Anterior Ratio", Value = ratio33, Normal = "75.55 - 78.85", NormalValue = 77.2, Tolerance = 1.6, Unit = "%", Category = "Odontometric" });
+                    measurements.Add(new AnalysisResult { Name = "Bolton Overall Ratio", Value = ratio66, Normal = "89.39 - 93.21", NormalValue = 91.3, Tolerance = 1.9, Unit = "%", Category = "Odontometric" });
                 }
             }
         }
@@ -159,8 +159,8 @@ public static class LabReportBuilder
         // derive the ideal widths from.
         if (pontsResult.SumIncisors > 0)
         {
-            measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Ponts Premolar Index (Measured)", Value = pontsResult.Maxillary.PremolarActual, Normal = pontsResult.IdealPremolarMm.ToString("0.0"), NormalValue = pontsResult.IdealPremolarMm, Tolerance = 1.0, Unit = "mm", Category = "Odontometric" });
-            measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Ponts Molar Index (Measured)", Value = pontsResult.Maxillary.MolarActual, Normal = pontsResult.IdealMolarMm.ToString("0.0"), NormalValue = pontsResult.IdealMolarMm, Tolerance = 1.0, Unit = "mm", Category = "Odontometric" });
+            measurements.Add(new AnalysisResult { Name = "Ponts Premolar Index (Measured)", Value = pontsResult.Maxillary.PremolarActual, Normal = pontsResult.IdealPremolarMm.ToString("0.0"), NormalValue = pontsResult.IdealPremolarMm, Tolerance = 1.0, Unit = "mm", Category = "Odontometric" });
+            measurements.Add(new AnalysisResult { Name = "Ponts Molar Index (Measured)", Value = pontsResult.Maxillary.MolarActual, Normal = pontsResult.IdealMolarMm.ToString("0.0"), NormalValue = pontsResult.IdealMolarMm, Tolerance = 1.0, Unit = "mm", Category = "Odontometric" });
         }
 
         // Space Analysis
@@ -169,8 +169,8 @@ public static class LabReportBuilder
         // listed, even when one of them reads zero.
         if (spaceResult.Maxillary.AvailableMm > 0 || spaceResult.Mandibular.AvailableMm > 0)
         {
-            measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Maxillary Space Discrepancy", Value = spaceResult.Maxillary.DiscrepancyMm, Normal = "0.0", NormalValue = 0, Tolerance = 1.0, Unit = "mm", Category = "Space Analysis" });
-            measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Mandibular Space Discrepancy", Value = spaceResult.Mandibular.DiscrepancyMm, Normal = "0.0", NormalValue = 0, Tolerance = 1.0, Unit = "mm", Category = "Space Analysis" });
+            measurements.Add(new AnalysisResult { Name = "Maxillary Space Discrepancy", Value = spaceResult.Maxillary.DiscrepancyMm, Normal = "0.0", NormalValue = 0, Tolerance = 1.0, Unit = "mm", Category = "Space Analysis" });
+            measurements.Add(new AnalysisResult { Name = "Mandibular Space Discrepancy", Value = spaceResult.Mandibular.DiscrepancyMm, Normal = "0.0", NormalValue = 0, Tolerance = 1.0, Unit = "mm", Category = "Space Analysis" });
         }
 
         // 3D Molar Classification
@@ -184,11 +184,11 @@ public static class LabReportBuilder
             {
                 var rightAp = GetApDist(cp, "Max_Molar_Cusp_R", "Mand_Molar_Groove_R", "Max_Incisal_Edge_R", "Mand_Incisal_Edge_R");
                 if (!double.IsNaN(rightAp))
-                    measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Molar AP Offset (Right)", Value = rightAp, Normal = "-1.5 - 1.5", NormalValue = 0, Tolerance = 1.5, Unit = "mm", Category = "3D Analysis" });
+                    measurements.Add(new AnalysisResult { Name = "Molar AP Offset (Right)", Value = rightAp, Normal = "-1.5 - 1.5", NormalValue = 0, Tolerance = 1.5, Unit = "mm", Category = "3D Analysis" });
 
                 var leftAp = GetApDist(cp, "Max_Molar_Cusp_L", "Mand_Molar_Groove_L", "Max_Incisal_Edge_L", "Mand_Incisal_Edge_L");
                 if (!double.IsNaN(leftAp))
-                    measurements.Add(new TorriBex.Models.AnalysisResult { Name = "Molar AP Offset (Left)", Value = leftAp, Normal = "-1.5 - 1.5", NormalValue = 0, Tolerance = 1.5, Unit = "mm", Category = "3D Analysis" });
+                    measurements.Add(new AnalysisResult { Name = "Molar AP Offset (Left)", Value = leftAp, Normal = "-1.5 - 1.5", NormalValue = 0, Tolerance = 1.5, Unit = "mm", Category = "3D Analysis" });
             }
         }
 
