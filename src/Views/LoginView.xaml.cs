@@ -12,7 +12,6 @@ using System;
 using TorriBex.Services;
 using System.IO;
 using TorriBex.Helpers;
-using TorriBex.Services;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 
@@ -356,8 +355,7 @@ namespace TorriBex.Views
             {
                 // The logo is loaded first as an embedded resource. If that throws, the catch
                 // looks for a loose file next to the executable.
-                var img0 = new BitmapImage(new Uri("pack://application:,,,/Assets/logos/ElvavoCeph_Logo.jpg", UriKind.Absolute));
-                imgLogo.Source = img0;
+                imgLogo.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/logos/ElvavoCeph_Logo.jpg", UriKind.Absolute));
             }
             catch
             {
