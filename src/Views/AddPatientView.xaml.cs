@@ -44,8 +44,7 @@ public partial class AddPatientView : UserControl
     {
         // Save processed images to user data folder
         string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        string dir = SecurityHelper.SecurePathCombine(appData, "TorriBex", "ProcessedImages");
-        return dir;
+        return SecurityHelper.SecurePathCombine(appData, "TorriBex", "ProcessedImages");
     }
 
     /// <summary>Set initial dir to Last Ceph Demo_Kit folder for file dialogs.</summary>
