@@ -99,7 +99,7 @@ namespace TorriBex.Views
             }).Execute(null);
         }
 
-        private void btnBack_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void btnBack_Click(object sender, RoutedEventArgs e)
         {
             _mainWindow.NavigateToDashboard();
         }
