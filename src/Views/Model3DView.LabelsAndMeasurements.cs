@@ -75,8 +75,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		// click at (500, 200) gives (100, 100, 0).
 		if (!hitPoint.HasValue)
 		{
-			Point3D value = new Point3D(screenPos.X - ((FrameworkElement)viewPort).ActualWidth / 2.0, -(screenPos.Y - ((FrameworkElement)viewPort).ActualHeight / 2.0), 0.0);
-			hitPoint = value;
+			hitPoint = new Point3D(screenPos.X - viewPort.ActualWidth / 2.0, -(screenPos.Y - viewPort.ActualHeight / 2.0), 0.0);
 		}
 		PlaceToothLabel(_activeToothLabel, hitPoint.Value);
 		SyncToothLabelsVisibility();
@@ -118,7 +117,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 				_activeToothLabel = null;
 				foreach (KeyValuePair<string, Button> item in GetAllToothButtons())
 				{
-					((System.Windows.Controls.Control)item.Value).Background = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 41, 59));
+					item.Value.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 41, 59));
 				}
 				txtStatus.Text += " — اكتمل الترقيم للربع الحالي.";
 			}
@@ -151,7 +150,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		{
 			txtStatus.Text += " | خطأ في تحميل تسميات الأسنان: " + ex.Message;
 		}
-		((System.Windows.UIElement)lblToothLabelsWarning).Visibility = ((_manualToothLabels.Count == 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+		lblToothLabelsWarning.Visibility = _manualToothLabels.Count == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 	}
 
 	private static void FixBillboardTextMirror(BillboardTextVisual3D billboard)
@@ -174,7 +173,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		vector.Normalize();
 		// Pulls the label one world unit back toward the camera along the view ray, so the
 		// billboard text is not buried in the mesh surface it was placed on.
-		return hitOnSurface - vector * 1.0;
+		return hitOnSurface - vector * ToothLabelSurfaceNudge;
 	}
 
 	private void PlaceToothLabel(string toothId, Point3D worldPosition)
@@ -202,8 +201,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			DepthOffset = ToothLabelBillboardDepthOffset,
 			Text = toothId,
 			Position = point,
-			Foreground = (Brush)new SolidColorBrush(color),
-			Background = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 15, 25, 35)),
+			Foreground = new SolidColorBrush(color),
+			Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 15, 25, 35)),
 			FontSize = 18.0,
 			FontWeight = FontWeights.Bold,
 			Padding = new Thickness(4.0, 2.0, 4.0, 2.0),
@@ -261,7 +260,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		{
 			txtStatus.Text = "خطأ في حذف الملف: " + ex.Message;
 		}
-		((System.Windows.UIElement)lblToothLabelsWarning).Visibility = System.Windows.Visibility.Visible;
+		lblToothLabelsWarning.Visibility = System.Windows.Visibility.Visible;
 	}
 
 	private void btnSaveToothLabels_Click(object sender, RoutedEventArgs e)
@@ -280,13 +279,13 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 						File.Delete(path);
 					}
 					txtStatus.Text = "تم مسح ملف تسميات الأسنان بنجاح";
-					((System.Windows.UIElement)lblToothLabelsWarning).Visibility = System.Windows.Visibility.Visible;
+					lblToothLabelsWarning.Visibility = System.Windows.Visibility.Visible;
 				}
 				else
 				{
 					// Point3D is mapped to ToothLabelData with plain X, Y, Z so the JSON shape
 					// matches what LoadToothLabelsAsync reads back.
-					string json = JsonSerializer.Serialize(_manualToothLabels.ToDictionary((KeyValuePair<string, Point3D> kvp) => kvp.Key, (KeyValuePair<string, Point3D> kvp) => new ToothLabelData
+					string json = JsonSerializer.Serialize(_manualToothLabels.ToDictionary(kvp => kvp.Key, kvp => new ToothLabelData
 					{
 						X = kvp.Value.X,
 						Y = kvp.Value.Y,
@@ -297,7 +296,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 					});
 					await File.WriteAllTextAsync(path, json);
 					txtStatus.Text = $"تم حفظ {_manualToothLabels.Count} تسمية بنجاح في مجلد المريض";
-					((System.Windows.UIElement)lblToothLabelsWarning).Visibility = System.Windows.Visibility.Collapsed;
+					lblToothLabelsWarning.Visibility = System.Windows.Visibility.Collapsed;
 				}
 			}
 			catch (Exception ex)
@@ -352,7 +351,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		{
 			Center = point,
 			Radius = 0.5,
-			Fill = (Brush)System.Windows.Media.Brushes.Yellow
+			Fill = System.Windows.Media.Brushes.Yellow
 		};
 		_rootVisual.Children.Add(sphereVisual3D);
 		_measurementVisuals.Add(sphereVisual3D);
@@ -373,8 +372,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				int num2 = _savedMeasurements.Count + 1;
-				text = num2.ToString();
+				text = (_savedMeasurements.Count + 1).ToString();
 			}
 			LinesVisual3D linesVisual3D = new LinesVisual3D
 			{
@@ -388,8 +386,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			{
 				Text = $"{num:F2} mm",
 				Position = point4,
-				Foreground = (Brush)System.Windows.Media.Brushes.White,
-				Background = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
+				Foreground = System.Windows.Media.Brushes.White,
+				Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
 				FontSize = 14.0,
 				FontWeight = FontWeights.Bold,
 				Padding = new Thickness(3.0)
@@ -419,8 +417,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 
 	private void btnShowMeasurements_Click(object sender, RoutedEventArgs e)
 	{
-		((System.Windows.UIElement)borderMeasurementResults).Visibility = System.Windows.Visibility.Visible;
-		((System.Windows.UIElement)btnShowMeasurements).Visibility = System.Windows.Visibility.Collapsed;
+		borderMeasurementResults.Visibility = System.Windows.Visibility.Visible;
+		btnShowMeasurements.Visibility = System.Windows.Visibility.Collapsed;
 	}
 
 	private void btnSaveMeasurements_Click(object sender, RoutedEventArgs e)
@@ -437,8 +435,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 						File.Delete(path);
 					}
 					txtStatus.Text = "تم مسح ملف القياسات بنجاح";
-					((System.Windows.UIElement)borderMeasurementResults).Visibility = System.Windows.Visibility.Collapsed;
-					((System.Windows.UIElement)btnShowMeasurements).Visibility = System.Windows.Visibility.Collapsed;
+					borderMeasurementResults.Visibility = System.Windows.Visibility.Collapsed;
+					btnShowMeasurements.Visibility = System.Windows.Visibility.Collapsed;
 				}
 				else
 				{
@@ -448,8 +446,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 					});
 					await File.WriteAllTextAsync(path, json);
 					txtStatus.Text = $"تم حفظ {_savedMeasurements.Count} قياس بنجاح في مجلد المريض";
-					((System.Windows.UIElement)borderMeasurementResults).Visibility = System.Windows.Visibility.Collapsed;
-					((System.Windows.UIElement)btnShowMeasurements).Visibility = System.Windows.Visibility.Visible;
+					borderMeasurementResults.Visibility = System.Windows.Visibility.Collapsed;
+					btnShowMeasurements.Visibility = System.Windows.Visibility.Visible;
 				}
 			}
 			catch (Exception ex)
@@ -537,7 +535,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			{
 				Center = pt,
 				Radius = 0.6,
-				Fill = (Brush)new SolidColorBrush(color)
+				Fill = new SolidColorBrush(color)
 			};
 			_archVisuals.Add(sphereVisual3D);
 			targetList.Add(sphereVisual3D);
@@ -614,7 +612,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		{
 			Center = point,
 			Radius = 0.6,
-			Fill = (Brush)System.Windows.Media.Brushes.Orange
+			Fill = System.Windows.Media.Brushes.Orange
 		};
 		_rootVisual.Children.Add(sphereVisual3D);
 		_archWidthVisuals.Add(sphereVisual3D);
@@ -636,8 +634,8 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			{
 				Text = $"{num:F2} mm",
 				Position = point4,
-				Foreground = (Brush)System.Windows.Media.Brushes.White,
-				Background = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
+				Foreground = System.Windows.Media.Brushes.White,
+				Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
 				FontSize = 14.0,
 				FontWeight = FontWeights.Bold,
 				Padding = new Thickness(3.0)
