@@ -91,22 +91,22 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		}
 		// Tooth ids are a single digit followed by the quadrant suffix, e.g. "4UL" splits into "4"
 		// and "UL". An id with a two-digit number would not parse as intended here.
-		string text = _activeToothLabel.Substring(0, 1);
-		string arg = _activeToothLabel.Substring(1);
-		if (int.TryParse(text, out var result))
+		string digit = _activeToothLabel.Substring(0, 1);
+		string quadrant = _activeToothLabel.Substring(1);
+		if (int.TryParse(digit, out var toothNumber))
 		{
 			// Moves to the neighbouring tooth in the same quadrant in the current direction; from
 			// "6UR" with direction +1 the candidate is 7, which is out of range and ends numbering
 			// for the quadrant.
-			int num = result + _autoAdvanceDirection;
-			if (num >= 1 && num <= 6)
+			int nextNumber = toothNumber + _autoAdvanceDirection;
+			if (nextNumber >= 1 && nextNumber <= 6)
 			{
-				string key = $"{num}{arg}";
-				if (GetAllToothButtons().TryGetValue(key, out var value))
+				string key = $"{nextNumber}{quadrant}";
+				if (GetAllToothButtons().TryGetValue(key, out var nextButton))
 				{
 					// Reuses the button click handler so selecting the next tooth goes through the
 					// same path as a user click.
-					btnTooth_Click(value, new RoutedEventArgs());
+					btnTooth_Click(nextButton, new RoutedEventArgs());
 					return;
 				}
 			}
@@ -128,12 +128,12 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 	{
 		try
 		{
-			string text = SecurityHelper.SecurePathCombine(_modelFolder, ToothLabelsFile);
-			if (File.Exists(text))
+			string path = SecurityHelper.SecurePathCombine(_modelFolder, ToothLabelsFile);
+			if (File.Exists(path))
 			{
 				// Each saved entry is replayed through PlaceToothLabel, so labels already on
 				// screen with the same id are moved rather than duplicated.
-				Dictionary<string, ToothLabelData> dictionary = JsonSerializer.Deserialize<Dictionary<string, ToothLabelData>>(await File.ReadAllTextAsync(text));
+				Dictionary<string, ToothLabelData> dictionary = JsonSerializer.Deserialize<Dictionary<string, ToothLabelData>>(await File.ReadAllTextAsync(path));
 				if (dictionary != null)
 				{
 					foreach (KeyValuePair<string, ToothLabelData> item in dictionary)
@@ -249,10 +249,10 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		ClearAllToothLabels();
 		try
 		{
-			string text = SecurityHelper.SecurePathCombine(_modelFolder, ToothLabelsFile);
-			if (File.Exists(text))
+			string path = SecurityHelper.SecurePathCombine(_modelFolder, ToothLabelsFile);
+			if (File.Exists(path))
 			{
-				File.Delete(text);
+				File.Delete(path);
 				txtStatus.Text = "تم مسح جميع التسميات وحذف الملف المحفوظ";
 			}
 		}
@@ -359,33 +359,33 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		// (0,0,0) and (3,4,0) give 5.00 mm, with the label at the midpoint (1.5,2,0).
 		if (_tempMeasurePoints.Count == 2)
 		{
-			Point3D point2 = _tempMeasurePoints[0];
-			Point3D point3 = _tempMeasurePoints[1];
-			double num = point2.DistanceTo(point3);
-			Point3D point4 = new Point3D((point2.X + point3.X) / 2.0, (point2.Y + point3.Y) / 2.0, (point2.Z + point3.Z) / 2.0);
+			Point3D p1 = _tempMeasurePoints[0];
+			Point3D p2 = _tempMeasurePoints[1];
+			double distance = p1.DistanceTo(p2);
+			Point3D mid = new Point3D((p1.X + p2.X) / 2.0, (p1.Y + p2.Y) / 2.0, (p1.Z + p2.Z) / 2.0);
 			// The tooth id comes from the active label, else the nearest placed label, else a
 			// running number one past the current measurement count.
-			string text = _activeToothLabel;
-			if (string.IsNullOrEmpty(text))
+			string toothId = _activeToothLabel;
+			if (string.IsNullOrEmpty(toothId))
 			{
-				text = FindNearestToothId(point4);
+				toothId = FindNearestToothId(mid);
 			}
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(toothId))
 			{
-				text = (_savedMeasurements.Count + 1).ToString();
+				toothId = (_savedMeasurements.Count + 1).ToString();
 			}
 			LinesVisual3D linesVisual3D = new LinesVisual3D
 			{
 				Color = System.Windows.Media.Colors.Cyan,
 				Thickness = 2.0,
-				Points = { point2, point3 }
+				Points = { p1, p2 }
 			};
 			_rootVisual.Children.Add(linesVisual3D);
 			_measurementVisuals.Add(linesVisual3D);
 			BillboardTextVisual3D billboardTextVisual3D = new BillboardTextVisual3D
 			{
-				Text = $"{num:F2} mm",
-				Position = point4,
+				Text = $"{distance:F2} mm",
+				Position = mid,
 				Foreground = System.Windows.Media.Brushes.White,
 				Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
 				FontSize = 14.0,
@@ -397,16 +397,16 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			_measurementVisuals.Add(billboardTextVisual3D);
 			// The tooth id list is appended in step with the saved measurements, so both lists
 			// share indices.
-			_measurementGroupToothIds.Add(text);
+			_measurementGroupToothIds.Add(toothId);
 			_savedMeasurements.Add(new MeasurementData
 			{
-				ToothId = text,
-				P1 = new double[3] { point2.X, point2.Y, point2.Z },
-				P2 = new double[3] { point3.X, point3.Y, point3.Z },
-				Distance = num
+				ToothId = toothId,
+				P1 = new double[3] { p1.X, p1.Y, p1.Z },
+				P2 = new double[3] { p2.X, p2.Y, p2.Z },
+				Distance = distance
 			});
 			UpdateMeasurementListUI();
-			txtStatus.Text = $"القياس ({GetExpandedToothName(text)}): {num:F2} mm. تم الإضافة للقائمة.";
+			txtStatus.Text = $"القياس ({GetExpandedToothName(toothId)}): {distance:F2} mm. تم الإضافة للقائمة.";
 			_tempMeasurePoints.Clear();
 		}
 		else
@@ -472,10 +472,10 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		UpdateMeasurementListUI();
 		try
 		{
-			string text = SecurityHelper.SecurePathCombine(_modelFolder, MeasurementsFile);
-			if (File.Exists(text))
+			string path = SecurityHelper.SecurePathCombine(_modelFolder, MeasurementsFile);
+			if (File.Exists(path))
 			{
-				File.Delete(text);
+				File.Delete(path);
 			}
 			txtStatus.Text = "تم مسح القياسات وحذف ملف الحفظ";
 		}
@@ -487,15 +487,15 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 
 	private void AddArchLengthPoint(Point3D point)
 	{
-		bool flag = _jawVisible[JawType.Upper];
-		bool flag2 = _jawVisible[JawType.Lower];
+		bool upperVisible = _jawVisible[JawType.Upper];
+		bool lowerVisible = _jawVisible[JawType.Lower];
 		// Arch points go to whichever jaw is the only one visible; with both or neither visible
 		// the click is rejected and nothing is added.
-		if (flag && !flag2)
+		if (upperVisible && !lowerVisible)
 		{
 			_upperArchPoints.Add(point);
 		}
-		else if (flag2 && !flag)
+		else if (lowerVisible && !upperVisible)
 		{
 			_lowerArchPoints.Add(point);
 		}
@@ -508,7 +508,7 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		// appended to.
 		RebuildArchVisuals();
 		UpdateArchLengthUI();
-		txtStatus.Text = "تم إضافة نقطة للقوس " + (flag ? "العلوي" : "السفلي");
+		txtStatus.Text = "تم إضافة نقطة للقوس " + (upperVisible ? "العلوي" : "السفلي");
 	}
 
 	private void RebuildArchVisuals()
@@ -573,35 +573,35 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 
 	private void UpdateArchLengthUI()
 	{
-		double num = 0.0;
+		double upperLength = 0.0;
 		// Arch length is the sum of segment lengths in click order, not a fitted curve; fewer than
 		// two points give 0.
 		for (int i = 0; i < _upperArchPoints.Count - 1; i++)
 		{
-			num += _upperArchPoints[i].DistanceTo(_upperArchPoints[i + 1]);
+			upperLength += _upperArchPoints[i].DistanceTo(_upperArchPoints[i + 1]);
 		}
-		double num2 = 0.0;
+		double lowerLength = 0.0;
 		for (int j = 0; j < _lowerArchPoints.Count - 1; j++)
 		{
-			num2 += _lowerArchPoints[j].DistanceTo(_lowerArchPoints[j + 1]);
+			lowerLength += _lowerArchPoints[j].DistanceTo(_lowerArchPoints[j + 1]);
 		}
 		if (txtUpperArchLength != null)
 		{
-			txtUpperArchLength.Text = $"Upper Arch: {num:F2} mm";
+			txtUpperArchLength.Text = $"Upper Arch: {upperLength:F2} mm";
 		}
 		if (txtLowerArchLength != null)
 		{
-			txtLowerArchLength.Text = $"Lower Arch: {num2:F2} mm";
+			txtLowerArchLength.Text = $"Lower Arch: {lowerLength:F2} mm";
 		}
 	}
 
 	private void AddArchWidthPoint(Point3D point)
 	{
-		bool flag = _jawVisible[JawType.Upper];
-		bool flag2 = _jawVisible[JawType.Lower];
+		bool upperVisible = _jawVisible[JawType.Upper];
+		bool lowerVisible = _jawVisible[JawType.Lower];
 		// Only the both-visible case is rejected here; with neither jaw visible points are still
 		// accepted.
-		if (flag && flag2)
+		if (upperVisible && lowerVisible)
 		{
 			txtStatus.Text = "يرجى اختيار فك واحد فقط (Upper أو Lower) لقياس عرض القوس";
 			return;
@@ -618,22 +618,22 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		_archWidthVisuals.Add(sphereVisual3D);
 		if (_archWidthTempPoints.Count == 2)
 		{
-			Point3D point2 = _archWidthTempPoints[0];
-			Point3D point3 = _archWidthTempPoints[1];
-			double num = point2.DistanceTo(point3);
-			Point3D point4 = new Point3D((point2.X + point3.X) / 2.0, (point2.Y + point3.Y) / 2.0, (point2.Z + point3.Z) / 2.0);
+			Point3D p1 = _archWidthTempPoints[0];
+			Point3D p2 = _archWidthTempPoints[1];
+			double distance = p1.DistanceTo(p2);
+			Point3D mid = new Point3D((p1.X + p2.X) / 2.0, (p1.Y + p2.Y) / 2.0, (p1.Z + p2.Z) / 2.0);
 			LinesVisual3D linesVisual3D = new LinesVisual3D
 			{
 				Color = System.Windows.Media.Colors.Orange,
 				Thickness = 2.0,
-				Points = { point2, point3 }
+				Points = { p1, p2 }
 			};
 			_rootVisual.Children.Add(linesVisual3D);
 			_archWidthVisuals.Add(linesVisual3D);
 			BillboardTextVisual3D billboardTextVisual3D = new BillboardTextVisual3D
 			{
-				Text = $"{num:F2} mm",
-				Position = point4,
+				Text = $"{distance:F2} mm",
+				Position = mid,
 				Foreground = System.Windows.Media.Brushes.White,
 				Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 20, 20, 30)),
 				FontSize = 14.0,
@@ -647,79 +647,79 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 			// the two is premolar and which is molar.
 			if (_archWidthStep == 0)
 			{
-				_archWidthPremolarP1 = point2;
-				_archWidthPremolarP2 = point3;
-				_archWidthFirstDistance = num;
+				_archWidthPremolarP1 = p1;
+				_archWidthPremolarP2 = p2;
+				_archWidthFirstDistance = distance;
 				_archWidthStep = 1;
 				_archWidthTempPoints.Clear();
-				txtStatus.Text = $"المسافة الأولى: {num:F2} mm. الآن انقر على نقطتين للمسافة الثانية.";
+				txtStatus.Text = $"المسافة الأولى: {distance:F2} mm. الآن انقر على نقطتين للمسافة الثانية.";
 				return;
 			}
-			_archWidthMolarP1 = point2;
-			_archWidthMolarP2 = point3;
+			_archWidthMolarP1 = p1;
+			_archWidthMolarP2 = p2;
 			_archWidthTempPoints.Clear();
-			int toothNumberNearPoint = GetToothNumberNearPoint(_archWidthPremolarP1.GetValueOrDefault());
-			int toothNumberNearPoint2 = GetToothNumberNearPoint(_archWidthMolarP1.GetValueOrDefault());
-			bool flag3;
+			int firstPairTooth = GetToothNumberNearPoint(_archWidthPremolarP1.GetValueOrDefault());
+			int secondPairTooth = GetToothNumberNearPoint(_archWidthMolarP1.GetValueOrDefault());
+			bool firstIsPremolar;
 			// When the first pair is near a known tooth, it decides alone: tooth number 5 or lower
 			// keeps the first pair as premolar. Only with no nearby tooth for either pair does the
 			// shorter distance become the premolar width.
-			if (toothNumberNearPoint > 0 && toothNumberNearPoint2 > 0)
+			if (firstPairTooth > 0 && secondPairTooth > 0)
 			{
-				flag3 = toothNumberNearPoint <= 5;
+				firstIsPremolar = firstPairTooth <= 5;
 			}
-			else if (toothNumberNearPoint > 0)
+			else if (firstPairTooth > 0)
 			{
-				flag3 = toothNumberNearPoint <= 5;
+				firstIsPremolar = firstPairTooth <= 5;
 			}
-			else if (toothNumberNearPoint2 > 0)
+			else if (secondPairTooth > 0)
 			{
-				flag3 = toothNumberNearPoint2 > 5;
+				firstIsPremolar = secondPairTooth > 5;
 			}
 			else
 			{
-				flag3 = _archWidthFirstDistance <= num;
+				firstIsPremolar = _archWidthFirstDistance <= distance;
 			}
-			if (flag3)
+			if (firstIsPremolar)
 			{
 				PremolarWidth = _archWidthFirstDistance;
-				MolarWidth = num;
+				MolarWidth = distance;
 			}
 			else
 			{
-				PremolarWidth = num;
+				PremolarWidth = distance;
 				MolarWidth = _archWidthFirstDistance;
-				Point3D? archWidthPremolarP = _archWidthPremolarP1;
-				Point3D? archWidthPremolarP2 = _archWidthPremolarP2;
+				Point3D? oldPremolarP1 = _archWidthPremolarP1;
+				Point3D? oldPremolarP2 = _archWidthPremolarP2;
 				// On a swap the stored endpoints are exchanged too, so the premolar points always
 				// match PremolarWidth.
 				_archWidthPremolarP1 = _archWidthMolarP1;
 				_archWidthPremolarP2 = _archWidthMolarP2;
-				_archWidthMolarP1 = archWidthPremolarP;
-				_archWidthMolarP2 = archWidthPremolarP2;
+				_archWidthMolarP1 = oldPremolarP1;
+				_archWidthMolarP2 = oldPremolarP2;
 			}
 			UpdateArchWidthUI();
 			txtStatus.Text = $"Premolar: {PremolarWidth:F2} mm | Molar: {MolarWidth:F2} mm. تم تسجيل كلا القياسين.";
 		}
 		else
 		{
-			string text = ((_archWidthStep == 0) ? "المسافة الأولى" : "المسافة الثانية");
-			txtStatus.Text = "النقطة الأولى لـ " + text + ". انقر لتحديد النقطة الثانية.";
+			string distanceName = ((_archWidthStep == 0) ? "المسافة الأولى" : "المسافة الثانية");
+			txtStatus.Text = "النقطة الأولى لـ " + distanceName + ". انقر لتحديد النقطة الثانية.";
 		}
 	}
 
 	private int GetToothNumberNearPoint(Point3D point)
 	{
-		string text = FindNearestToothId(point);
-		if (string.IsNullOrEmpty(text))
+		string toothId = FindNearestToothId(point);
+		if (string.IsNullOrEmpty(toothId))
 		{
 			return 0;
 		}
 		// Only the leading digits of the nearest tooth id are used; an id without them counts as
 		// no tooth (0).
-		if (int.TryParse(new string(text.TakeWhile(char.IsDigit).ToArray()), out var result))
+		if (int.TryParse(new string(toothId.TakeWhile(char.IsDigit).ToArray()), out var number))
 		{
-			return result;
+			return number;
 		}
 		return 0;
 	}
@@ -734,12 +734,12 @@ public partial class Model3DView : System.Windows.Controls.UserControl
 		{
 			// Maxillary values fall back to the top-level premolar and molar widths of the store
 			// when the maxillary entry is missing; mandibular values fall back to 0.
-			double num = (store.Maxillary?.PremolarWidth).GetValueOrDefault(store.PremolarWidth);
-			double num2 = (store.Maxillary?.MolarWidth).GetValueOrDefault(store.MolarWidth);
-			double num3 = (store.Mandibular?.PremolarWidth).GetValueOrDefault();
-			double num4 = (store.Mandibular?.MolarWidth).GetValueOrDefault();
-			txtPremolarWidth.Text = $"PM: Max {num:F2} | Mand {num3:F2} mm";
-			txtMolarWidth.Text = $"Molar: Max {num2:F2} | Mand {num4:F2} mm";
+			double maxPremolar = (store.Maxillary?.PremolarWidth).GetValueOrDefault(store.PremolarWidth);
+			double maxMolar = (store.Maxillary?.MolarWidth).GetValueOrDefault(store.MolarWidth);
+			double mandPremolar = (store.Mandibular?.PremolarWidth).GetValueOrDefault();
+			double mandMolar = (store.Mandibular?.MolarWidth).GetValueOrDefault();
+			txtPremolarWidth.Text = $"PM: Max {maxPremolar:F2} | Mand {mandPremolar:F2} mm";
+			txtMolarWidth.Text = $"Molar: Max {maxMolar:F2} | Mand {mandMolar:F2} mm";
 		}
 		else
 		{
