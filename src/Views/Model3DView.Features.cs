@@ -611,9 +611,9 @@ namespace TorriBex.Views
             string typeName = "tooth";
             // The leading digits choose the tooth type; numbers outside 1 to 8 keep the generic
             // "tooth" name, e.g. "6UR" becomes "1st molar UR".
-            if (int.TryParse(numStr, out int urn))
+            if (int.TryParse(numStr, out int toothNumber))
             {
-                switch (urn)
+                switch (toothNumber)
                 {
                     case 1: typeName = "central incisor"; break;
                     case 2: typeName = "lateral incisor"; break;

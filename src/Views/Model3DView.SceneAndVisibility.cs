@@ -284,29 +284,29 @@ namespace TorriBex.Views
             // else branch handles only the switch being off.
             if (masterM && _archWidthVisuals.Count > 0)
             {
-                // Both arch-width points can set either flag, so the flag names do not limit which
-                // point sets them. A missing or unmatched nearest tooth counts as lower.
-                bool premolarIsUpper = false;
-                bool premolarIsLower = false;
+                // Either arch-width point can set either flag. A missing or unmatched nearest tooth
+                // counts as lower.
+                bool anyPointUpper = false;
+                bool anyPointLower = false;
 
                 if (_archWidthPremolarP1.HasValue)
                 {
                     string premolarToothId = FindNearestToothId(_archWidthPremolarP1.Value);
-                    if (!string.IsNullOrEmpty(premolarToothId) && premolarToothId.Contains("U")) premolarIsUpper = true;
-                    else premolarIsLower = true;
+                    if (!string.IsNullOrEmpty(premolarToothId) && premolarToothId.Contains("U")) anyPointUpper = true;
+                    else anyPointLower = true;
                 }
 
                 if (_archWidthMolarP1.HasValue)
                 {
                     string molarToothId = FindNearestToothId(_archWidthMolarP1.Value);
-                    if (!string.IsNullOrEmpty(molarToothId) && molarToothId.Contains("U")) premolarIsUpper = true;
-                    else premolarIsLower = true;
+                    if (!string.IsNullOrEmpty(molarToothId) && molarToothId.Contains("U")) anyPointUpper = true;
+                    else anyPointLower = true;
                 }
 
                 // Arch-width lines show when both jaws are visible or when a jaw that holds one of
                 // the measured points is visible. If neither point exists, they show only with
                 // both jaws visible.
-                bool shouldShow = allVisible || (premolarIsUpper && showUpper) || (premolarIsLower && showLower);
+                bool shouldShow = allVisible || (anyPointUpper && showUpper) || (anyPointLower && showLower);
                 foreach (var visual in _archWidthVisuals)
                 {
                     if (shouldShow && !_rootVisual.Children.Contains(visual)) _rootVisual.Children.Add(visual);

@@ -22,7 +22,7 @@ namespace TorriBex.Views;
 
 public partial class Model3DView : UserControl
 {
-#region Arch Width Module
+#region Undo
 
     private void btnUndoPoint_Click(object sender, RoutedEventArgs e)
     {
@@ -347,13 +347,12 @@ public partial class Model3DView : UserControl
             return;
         }
 
-        // Despite its name, wasActive is true when the tool was off. DeactivateAllModes clears the
-        // flag, so its earlier value must be captured before that call for the button to act as a
-        // toggle.
-        bool wasActive = !_isMesiodistalActive;
+        // turnOn is true when the tool was off. DeactivateAllModes clears the flag, so its earlier
+        // value must be captured before that call for the button to act as a toggle.
+        bool turnOn = !_isMesiodistalActive;
         DeactivateAllModes();
 
-        if (wasActive)
+        if (turnOn)
         {
             _isMesiodistalActive = true;
             MeasurementHint.Opacity = 1;
@@ -374,10 +373,10 @@ public partial class Model3DView : UserControl
             return;
         }
 
-        bool wasActive = !_isArchLengthActive;
+        bool turnOn = !_isArchLengthActive;
         DeactivateAllModes();
 
-        if (wasActive)
+        if (turnOn)
         {
             _isArchLengthActive = true;
             MeasurementHint.Opacity = 1;
@@ -398,10 +397,10 @@ public partial class Model3DView : UserControl
             return;
         }
 
-        bool wasActive = !_isArchWidthActive;
+        bool turnOn = !_isArchWidthActive;
         DeactivateAllModes();
 
-        if (wasActive)
+        if (turnOn)
         {
             _isArchWidthActive = true;
             _archWidthStep = 0;
@@ -464,12 +463,11 @@ public partial class Model3DView : UserControl
                 rtb.Render(viewPort);
                 rtb.Freeze();
 
-                // Screenshots are saved to the desktop despite the variable name. The UTC
-                // timestamp to the second means two saves within the same second overwrite each
-                // other.
-                var documents = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                // Screenshots are saved to the desktop. The UTC timestamp to the second means two
+                // saves within the same second overwrite each other.
+                var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 var fileName = $"Model3D_{DateTime.UtcNow:yyyyMMdd_HHmmss}.png";
-                var path = SecurityHelper.SecurePathCombine(documents, fileName);
+                var path = SecurityHelper.SecurePathCombine(desktop, fileName);
 
                 await Task.Run(() =>
                     {
