@@ -247,7 +247,7 @@ namespace TorriBex.Views
             c.Height = double.NaN;
         }
 
-        private static (Color fill, Color maroon) GetClassColor(string cls)
+        private static (Color fill, Color textColor) GetClassColor(string cls)
         {
             // "Class III" is tested before "Class II" because every "Class III" string also
             // contains "Class II".
@@ -343,7 +343,7 @@ namespace TorriBex.Views
 
             // Point positions along the lines
             double maxX = leftX + 40; // Marker column
-            double mandX = canvasW - leftX; // Right boundary
+            double rightX = canvasW - leftX; // Right boundary
 
             // Labels
             DrawLabel(c, "Max Molar Cusp", maxX - 10, topY - 10, Colors.Gold, 9);
@@ -368,7 +368,7 @@ namespace TorriBex.Views
             DrawDashedLine(c, maxX - 30, midY, maxX + 30, midY, Color.FromRgb(0x64, 0x74, 0x8B));
 
             // AP offset label
-            DrawLabel(c, $"AP offset: {apOffset:F2} mm", mandX - 70, canvasH / 2 - 8, classColor, 9);
+            DrawLabel(c, $"AP offset: {apOffset:F2} mm", rightX - 70, canvasH / 2 - 8, classColor, 9);
 
             // Bottom class indicator line
             var bLine = new Rectangle { Width = canvasW, Height = 3 };
@@ -532,49 +532,49 @@ namespace TorriBex.Views
                 txtAnalysisSubtitle.Text = t.Get("analysis.molar_subtitle");
 
                 // Right side: UR6 / LR6
-                var MaxR6 = Mid(_cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"]);
-                var MandR6 = Mid(_cp["Max_Incisal_Edge_R"], _cp["Mand_Incisal_Edge_R"]);
-                Vector3D apR = APDirection(MaxR6, MandR6);
+                var molarMidR = Mid(_cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"]);
+                var incisorMidR = Mid(_cp["Max_Incisal_Edge_R"], _cp["Mand_Incisal_Edge_R"]);
+                Vector3D apR = APDirection(molarMidR, incisorMidR);
                 double apR_r = SignedAPDistance(_cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"], apR);
 
                 // Left side: UL6 / LL6
-                var MaxL6 = Mid(_cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"]);
-                var MandL6 = Mid(_cp["Max_Incisal_Edge_L"], _cp["Mand_Incisal_Edge_L"]);
-                Vector3D apL = APDirection(MaxL6, MandL6);
+                var molarMidL = Mid(_cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"]);
+                var incisorMidL = Mid(_cp["Max_Incisal_Edge_L"], _cp["Mand_Incisal_Edge_L"]);
+                Vector3D apL = APDirection(molarMidL, incisorMidL);
                 double apL_l = SignedAPDistance(_cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"], apL);
 
                 string classR = Classify(apR_r, t);
                 string classL = Classify(apL_l, t);
 
-                var (fillR, maroonR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
-                var (fillL, maroonL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillR, textColorR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillL, textColorL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
 
                 // --- RIGHT CARD ---
                 txtRightTitle.Text = t.Get("analysis.right_side") + " (UR6–LR6)";
                 txtRightDiagnosis.Text = classR;
-                txtRightDiagnosis.Foreground = new SolidColorBrush(maroonR);
+                txtRightDiagnosis.Foreground = new SolidColorBrush(textColorR);
                 txtRightDetail.Text = t.Get("analysis.ap_offset", apR_r);
                 txtRightMeasurement.Text = t.Get("analysis.3d_distance", Dist(_cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"]));
-                txtRightMeasurement.Foreground = new SolidColorBrush(maroonR);
+                txtRightMeasurement.Foreground = new SolidColorBrush(textColorR);
                 cardRight.BorderBrush = new SolidColorBrush(fillR);
 
                 // --- LEFT CARD ---
                 txtLeftTitle.Text = t.Get("analysis.left_side") + " (UL6–LL6)";
                 txtLeftDiagnosis.Text = classL;
-                txtLeftDiagnosis.Foreground = new SolidColorBrush(maroonL);
+                txtLeftDiagnosis.Foreground = new SolidColorBrush(textColorL);
                 txtLeftDetail.Text = t.Get("analysis.ap_offset", apL_l);
                 txtLeftMeasurement.Text = t.Get("analysis.3d_distance", Dist(_cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"]));
-                txtLeftMeasurement.Foreground = new SolidColorBrush(maroonL);
+                txtLeftMeasurement.Foreground = new SolidColorBrush(textColorL);
                 cardLeft.BorderBrush = new SolidColorBrush(fillL);
 
                 gridIncisorData.Visibility = Visibility.Collapsed;
 
                 // Draw visual schemas
                 ClearCanvas(cardRightCanvas);
-                DrawMolarGraphics(cardRightCanvas, _cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"], MaxR6, MandR6, fillR);
+                DrawMolarGraphics(cardRightCanvas, _cp["Max_Molar_Cusp_R"], _cp["Mand_Molar_Groove_R"], molarMidR, incisorMidR, fillR);
 
                 ClearCanvas(cardLeftCanvas);
-                DrawMolarGraphics(cardLeftCanvas, _cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"], MaxL6, MandL6, fillL);
+                DrawMolarGraphics(cardLeftCanvas, _cp["Max_Molar_Cusp_L"], _cp["Mand_Molar_Groove_L"], molarMidL, incisorMidL, fillL);
 
                 string summary;
                 // Sides are compared by their translated label strings. Split('(')[0] keeps only
@@ -629,49 +629,49 @@ namespace TorriBex.Views
                 txtAnalysisSubtitle.Text = t.Get("analysis.canine_subtitle");
 
                 // Right side: UR3 / LR3
-                var MaxR3 = Mid(_cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"]);
-                var MandR3 = Mid(_cp["Max_Incisal_Edge_R"], _cp["Mand_Incisal_Edge_R"]);
-                Vector3D apR = APDirection(MaxR3, MandR3);
+                var canineMidR = Mid(_cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"]);
+                var incisorMidR = Mid(_cp["Max_Incisal_Edge_R"], _cp["Mand_Incisal_Edge_R"]);
+                Vector3D apR = APDirection(canineMidR, incisorMidR);
                 double apR_r = SignedAPDistance(_cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"], apR);
 
                 // Left side: UL3 / LL3
-                var MaxL3 = Mid(_cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"]);
-                var MandL3 = Mid(_cp["Max_Incisal_Edge_L"], _cp["Mand_Incisal_Edge_L"]);
-                Vector3D apL = APDirection(MaxL3, MandL3);
+                var canineMidL = Mid(_cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"]);
+                var incisorMidL = Mid(_cp["Max_Incisal_Edge_L"], _cp["Mand_Incisal_Edge_L"]);
+                Vector3D apL = APDirection(canineMidL, incisorMidL);
                 double apL_l = SignedAPDistance(_cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"], apL);
 
                 string classR = ClassifyCanine(apR_r, t);
                 string classL = ClassifyCanine(apL_l, t);
 
-                var (fillR, maroonR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
-                var (fillL, maroonL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillR, textColorR) = GetClassColor(classR.Contains("Class III") || classR.Contains("الثالث") ? "Class III" : classR.Contains("Class II") || classR.Contains("الثاني") ? "Class II" : "Class I");
+                var (fillL, textColorL) = GetClassColor(classL.Contains("Class III") || classL.Contains("الثالث") ? "Class III" : classL.Contains("Class II") || classL.Contains("الثاني") ? "Class II" : "Class I");
 
                 // --- RIGHT CARD ---
                 txtRightTitle.Text = t.Get("analysis.right_side") + " (UR3→LR3)";
                 txtRightDiagnosis.Text = classR;
-                txtRightDiagnosis.Foreground = new SolidColorBrush(maroonR);
+                txtRightDiagnosis.Foreground = new SolidColorBrush(textColorR);
                 txtRightDetail.Text = t.Get("analysis.ap_offset_simple", apR_r);
                 txtRightMeasurement.Text = t.Get("analysis.3d_distance", Dist(_cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"]));
-                txtRightMeasurement.Foreground = new SolidColorBrush(maroonR);
+                txtRightMeasurement.Foreground = new SolidColorBrush(textColorR);
                 cardRight.BorderBrush = new SolidColorBrush(fillR);
 
                 // --- LEFT CARD ---
                 txtLeftTitle.Text = t.Get("analysis.left_side") + " (UL3→LL3)";
                 txtLeftDiagnosis.Text = classL;
-                txtLeftDiagnosis.Foreground = new SolidColorBrush(maroonL);
+                txtLeftDiagnosis.Foreground = new SolidColorBrush(textColorL);
                 txtLeftDetail.Text = t.Get("analysis.ap_offset_simple", apL_l);
                 txtLeftMeasurement.Text = t.Get("analysis.3d_distance", Dist(_cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"]));
-                txtLeftMeasurement.Foreground = new SolidColorBrush(maroonL);
+                txtLeftMeasurement.Foreground = new SolidColorBrush(textColorL);
                 cardLeft.BorderBrush = new SolidColorBrush(fillL);
 
                 gridIncisorData.Visibility = Visibility.Collapsed;
 
                 // Draw visual schemas
                 ClearCanvas(cardRightCanvas);
-                DrawCanineGraphics(cardRightCanvas, _cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"], MaxR3, MandR3, fillR);
+                DrawCanineGraphics(cardRightCanvas, _cp["Max_Canine_Tip_R"], _cp["Mand_Canine_PM_Contact_R"], canineMidR, incisorMidR, fillR);
 
                 ClearCanvas(cardLeftCanvas);
-                DrawCanineGraphics(cardLeftCanvas, _cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"], MaxL3, MandL3, fillL);
+                DrawCanineGraphics(cardLeftCanvas, _cp["Max_Canine_Tip_L"], _cp["Mand_Canine_PM_Contact_L"], canineMidL, incisorMidL, fillL);
 
                 txtSummaryNotes.Text = classR == classL
                     ? t.Get("analysis.canine_bilateral", classR.Split('(')[0].Trim())
