@@ -148,12 +148,12 @@ namespace TorriBex.Views
                 // ── Identify teeth per arch ──────────────────────────────
                 // Keys use number+jaw notation: 16UR, 16UL, 16LR, 16LL
                 // Each arch value is the average of its right and left tooth
-                string[] upperPrefixes = new[] { "UR", "UL" };
-                string[] lowerPrefixes = new[] { "LR", "LL" };
+                string[] upperSuffixes = new[] { "UR", "UL" };
+                string[] lowerSuffixes = new[] { "LR", "LL" };
 
                 // Anterior teeth indices: 1 (central), 2 (lateral), 3 (canine)
-                double[] anteriorMand = new double[7];   // index 1..6
-                double[] anteriorMax  = new double[7];
+                double[] mandWidths = new double[7];   // index 1..6
+                double[] maxWidths  = new double[7];
 
                 // Index 0 of the arch arrays stays unused so that array index equals tooth number.
                 for (int num = 1; num <= 6; num++)
@@ -161,7 +161,7 @@ namespace TorriBex.Views
                     // Maxillary tooth
                     double upperMD = 0;
                     int foundU = 0;
-                    foreach (var up in upperPrefixes)
+                    foreach (var up in upperSuffixes)
                     {
                         if (mdByTooth.TryGetValue($"{num}{up}", out double u))
                         {
@@ -173,14 +173,14 @@ namespace TorriBex.Views
                     // one is present. For example 8.50 and 8.70 give 8.60; 8.50 alone gives 8.50.
                     // A tooth with neither side becomes 0, which the table shows as "—" and which
                     // still enters the sums as zero.
-                    anteriorMax[num] = foundU > 0
+                    maxWidths[num] = foundU > 0
                         ? Math.Round(upperMD / foundU, 2, MidpointRounding.AwayFromZero)
                         : 0;
 
                     // Mandibular tooth
                     double lowerMD = 0;
                     int foundL = 0;
-                    foreach (var lp in lowerPrefixes)
+                    foreach (var lp in lowerSuffixes)
                     {
                         if (mdByTooth.TryGetValue($"{num}{lp}", out double l))
                         {
@@ -188,7 +188,7 @@ namespace TorriBex.Views
                             foundL++;
                         }
                     }
-                    anteriorMand[num] = foundL > 0
+                    mandWidths[num] = foundL > 0
                         ? Math.Round(lowerMD / foundL, 2, MidpointRounding.AwayFromZero)
                         : 0;
                 }
@@ -204,17 +204,17 @@ namespace TorriBex.Views
                     numCells[i - 1].Text  = toothNumStr[i];
                     // A value of 0 or less shows "—". A negative distance in the file is therefore
                     // hidden here but still summed.
-                    mandCells[i - 1].Text = anteriorMand[i] > 0 ? $"{anteriorMand[i]:F2}" : "—";
-                    maxCells[i - 1].Text  = anteriorMax[i]  > 0 ? $"{anteriorMax[i]:F2}"  : "—";
+                    mandCells[i - 1].Text = mandWidths[i] > 0 ? $"{mandWidths[i]:F2}" : "—";
+                    maxCells[i - 1].Text  = maxWidths[i]  > 0 ? $"{maxWidths[i]:F2}"  : "—";
                 }
 
                 // ── Anterior (3–3) sums ───────────────────────────────────
-                double mand33 = Math.Round(anteriorMand[1] + anteriorMand[2] + anteriorMand[3], 2, MidpointRounding.AwayFromZero);
-                double max33  = Math.Round(anteriorMax[1]  + anteriorMax[2]  + anteriorMax[3],  2, MidpointRounding.AwayFromZero);
+                double mand33 = Math.Round(mandWidths[1] + mandWidths[2] + mandWidths[3], 2, MidpointRounding.AwayFromZero);
+                double max33  = Math.Round(maxWidths[1]  + maxWidths[2]  + maxWidths[3],  2, MidpointRounding.AwayFromZero);
 
                 // ── Overall (6–6) sums ────────────────────────────────────
-                double mand66 = Math.Round(anteriorMand[1] + anteriorMand[2] + anteriorMand[3] + anteriorMand[4] + anteriorMand[5] + anteriorMand[6], 2, MidpointRounding.AwayFromZero);
-                double max66  = Math.Round(anteriorMax[1]  + anteriorMax[2]  + anteriorMax[3]  + anteriorMax[4]  + anteriorMax[5]  + anteriorMax[6],  2, MidpointRounding.AwayFromZero);
+                double mand66 = Math.Round(mandWidths[1] + mandWidths[2] + mandWidths[3] + mandWidths[4] + mandWidths[5] + mandWidths[6], 2, MidpointRounding.AwayFromZero);
+                double max66  = Math.Round(maxWidths[1]  + maxWidths[2]  + maxWidths[3]  + maxWidths[4]  + maxWidths[5]  + maxWidths[6],  2, MidpointRounding.AwayFromZero);
 
                 txtMandSum33.Text = $"{mand33:F2}";
                 txtMaxSum33.Text  = $"{max33:F2}";

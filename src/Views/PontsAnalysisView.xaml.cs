@@ -391,17 +391,17 @@ namespace TorriBex.Views
         {
             // Bars fill at most 88% of the track, so the largest value leaves a small gap at the
             // right end.
-            var ideaWidth   = ideal   / maxVal * parentWidth * 0.88;
+            var idealWidth  = ideal   / maxVal * parentWidth * 0.88;
             var actualWidth = actual  / maxVal * parentWidth * 0.88;
 
-            expectedBar.Width = System.Math.Max(ideaWidth, 0);
+            expectedBar.Width = System.Math.Max(idealWidth, 0);
             // The actual bar starts where the ideal bar ends, at least 4 units in, and shows only
             // the part beyond ideal; e.g. with a 300 track, a scale of 44, an ideal of 40 and a
             // measured 44, the blue bar is 240 wide and the orange bar is 24 wide.
-            actualBar.Margin  = new Thickness(System.Math.Max(ideaWidth, 4), 0, 0, 0);
+            actualBar.Margin  = new Thickness(System.Math.Max(idealWidth, 4), 0, 0, 0);
             // A measured width at or below ideal gives an orange bar of zero width, so only the
             // blue bar is seen.
-            actualBar.Width   = System.Math.Max(actualWidth - ideaWidth, 0);
+            actualBar.Width   = System.Math.Max(actualWidth - idealWidth, 0);
         }
     }
 }
