@@ -55,7 +55,7 @@ namespace TorriBex.Views
             _ = Load3DModelAsync();
         }
 
-        private async System.Threading.Tasks.Task Load3DModelAsync()
+        private async Task Load3DModelAsync()
         {
             try
             {
@@ -383,7 +383,7 @@ namespace TorriBex.Views
             txtPatientName.Text = _patient.PatientName;
             txtPatientId.Text = _patient.PatientIdNumber;
 
-            string naText = TorriBex.Services.TranslationManager.Instance.Get("patient.not_available", Array.Empty<object>());
+            string naText = TranslationManager.Instance.Get("patient.not_available");
             txtPhone.Text = string.IsNullOrEmpty(_patient.PhoneNumber) ? naText : _patient.PhoneNumber;
             txtAge.Text = string.IsNullOrEmpty(_patient.Age) ? naText : _patient.Age;
             txtAddress.Text = string.IsNullOrEmpty(_patient.Notes) ? naText : _patient.Notes;
@@ -644,8 +644,8 @@ namespace TorriBex.Views
             // existing folder.
             if (string.IsNullOrEmpty(_patient?.Model3DPath) || !Directory.Exists(_patient.Model3DPath))
             {
-                CustomMessageBox.Show(TorriBex.Services.TranslationManager.Instance.Get("patient.no_3d_msg", Array.Empty<object>()),
-                              TorriBex.Services.TranslationManager.Instance.Get("patient.no_3d_title", Array.Empty<object>()),
+                CustomMessageBox.Show(TranslationManager.Instance.Get("patient.no_3d_msg"),
+                              TranslationManager.Instance.Get("patient.no_3d_title"),
                               MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
