@@ -736,7 +736,7 @@ namespace TorriBex.Views
                 double obL = incL.Z - mandL.Z;
 
                 // Average overjet
-                double avgOJ_r = (ojR + ojL) / 2;
+                double avgOJ = (ojR + ojL) / 2;
                 double avgOB = (obR + obL) / 2;
 
                 // Angle classification
@@ -745,25 +745,25 @@ namespace TorriBex.Views
                 // The order of these checks matters: the value must exceed 5.0 for division 1, and
                 // only values in (3.5, 5.0] reach the tendency branch. Values from -1.0 up to 3.5
                 // are Class I.
-                if (avgOJ_r < -1.0)
+                if (avgOJ < -1.0)
                 {
                     angleClass = t.Get("analysis.incisor_class_iii");
                     angleDesc = t.Get("analysis.desc_class_iii");
                 }
-                else if (avgOJ_r > 5.0)
+                else if (avgOJ > 5.0)
                 {
                     angleClass = t.Get("analysis.incisor_class_ii_div1");
                     angleDesc = t.Get("analysis.desc_class_ii_div1");
                 }
-                else if (avgOJ_r > 3.5)
+                else if (avgOJ > 3.5)
                 {
                     angleClass = t.Get("analysis.incisor_class_ii_tendency");
-                    angleDesc = t.Get("analysis.desc_class_ii_tendency", avgOJ_r);
+                    angleDesc = t.Get("analysis.desc_class_ii_tendency", avgOJ);
                 }
                 else
                 {
                     angleClass = t.Get("analysis.incisor_class_i");
-                    angleDesc = t.Get("analysis.desc_class_i", avgOJ_r);
+                    angleDesc = t.Get("analysis.desc_class_i", avgOJ);
                 }
 
                 // Vertical overlap
@@ -799,11 +799,11 @@ namespace TorriBex.Views
 
                 // Summary cards
                 gridIncisorData.Visibility = Visibility.Visible;
-                txtOverjetValue.Text = $"{avgOJ_r:F1} mm";
-                txtOverjetValue.Foreground = avgOJ_r > 3.5 ? new SolidColorBrush(Color.FromRgb(0xF5, 0x9E, 0x0B))
-                                           : avgOJ_r < 1.0 ? new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44))
+                txtOverjetValue.Text = $"{avgOJ:F1} mm";
+                txtOverjetValue.Foreground = avgOJ > 3.5 ? new SolidColorBrush(Color.FromRgb(0xF5, 0x9E, 0x0B))
+                                           : avgOJ < 1.0 ? new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44))
                                            : new SolidColorBrush(Color.FromRgb(0x10, 0xB9, 0x81));
-                txtOverjetStatus.Text = avgOJ_r > 3.5 ? t.Get("analysis.increased") : (avgOJ_r < 1.0 ? t.Get("analysis.reduced") : t.Get("analysis.normal"));
+                txtOverjetStatus.Text = avgOJ > 3.5 ? t.Get("analysis.increased") : (avgOJ < 1.0 ? t.Get("analysis.reduced") : t.Get("analysis.normal"));
 
                 txtOverbiteValue.Text = $"{avgOB:F1} mm";
                 var obColor = avgOB > 4.0 ? new SolidColorBrush(Color.FromRgb(0xF5, 0x9E, 0x0B))
@@ -821,9 +821,9 @@ namespace TorriBex.Views
 
                 txtSummaryNotes.Text = t.Get("analysis.incisor_summary_format",
                     angleClass,
-                    avgOJ_r,
+                    avgOJ,
                     avgOB,
-                    avgOJ_r > 3.5 ? t.Get("analysis.incisor_summary_ii") : (avgOJ_r < -1.0 ? t.Get("analysis.incisor_summary_iii") : t.Get("analysis.incisor_summary_normal")));
+                    avgOJ > 3.5 ? t.Get("analysis.incisor_summary_ii") : (avgOJ < -1.0 ? t.Get("analysis.incisor_summary_iii") : t.Get("analysis.incisor_summary_normal")));
             }).Execute(null);
         }
 
