@@ -275,7 +275,7 @@ namespace TorriBex.Views
             List<AnalysisResult> filteredResults;
             string diagnosisCategory;
 
-            if (category == "Sari")
+            if (category == "All")
             {
                 filteredResults = _allResults;
                 diagnosisCategory = "الكل";
@@ -294,9 +294,9 @@ namespace TorriBex.Views
             GenerateCategoryDiagnosis(diagnosisCategory, filteredResults);
             UpdateActiveButton(category);
 
-            // "Sari" is the tag of the All button. It overlays every result without clearing
+            // The All button overlays every result without clearing
             // between them, so all visuals stack.
-            if (category == "Sari")
+            if (category == "All")
             {
                 OverlayCanvas.Children.Clear();
                 DrawAllLandmarks();
@@ -325,7 +325,7 @@ namespace TorriBex.Views
             btnSoftTissue.Style = category == "Soft Tissue" ? activeStyle : normalStyle;
             btnDental.Style = category == "Dental" ? activeStyle : normalStyle;
             btnVertical.Style = category == "Vertical" ? activeStyle : normalStyle;
-            btnSari.Style = category == "Sari" ? activeStyle : normalStyle;
+            btnAll.Style = category == "All" ? activeStyle : normalStyle;
             btnWits.Style = category == "Wits" ? activeStyle : normalStyle;
             btnHAngle.Style = category == "H-Angle" ? activeStyle : normalStyle;
         }
