@@ -643,7 +643,7 @@ namespace TorriBex.Views
             var points = res.PointIds;
             if (!points.All(p => _landmarks.ContainsKey(p))) return;
 
-            Color lineColor = (Color)System.Windows.Media.ColorConverter.ConvertFromString("#22D3EE");
+            Color lineColor = (Color)ColorConverter.ConvertFromString("#22D3EE");
             Color pointColor = Colors.Yellow;
 
             if (points.Count == 2)
@@ -1184,33 +1184,33 @@ namespace TorriBex.Views
             bool isLargeArc = angularDiff > Math.PI;
             double angleDeg = angularDiff * 180.0 / Math.PI;
 
-            var figure = new System.Windows.Media.PathFigure { StartPoint = new Point(vertex.X, vertex.Y) };
+            var figure = new PathFigure { StartPoint = new Point(vertex.X, vertex.Y) };
             // With y pointing down on screen, a Clockwise sweep runs toward increasing Atan2
             // angles. That matches going from angle1 to angle2 after the swap.
-            figure.Segments.Add(new System.Windows.Media.LineSegment { Point = Pt(vertex, 15, sweepAngle) });
-            figure.Segments.Add(new System.Windows.Media.ArcSegment
+            figure.Segments.Add(new LineSegment { Point = Pt(vertex, 15, sweepAngle) });
+            figure.Segments.Add(new ArcSegment
             {
                 Point = Pt(vertex, 15, endAngle),
                 Size = new Size(15, 15),
                 IsLargeArc = isLargeArc,
-                SweepDirection = System.Windows.Media.SweepDirection.Clockwise
+                SweepDirection = SweepDirection.Clockwise
             });
-            figure.Segments.Add(new System.Windows.Media.LineSegment { Point = new Point(vertex.X, vertex.Y) });
+            figure.Segments.Add(new LineSegment { Point = new Point(vertex.X, vertex.Y) });
 
-            var geometry = new System.Windows.Media.PathGeometry();
+            var geometry = new PathGeometry();
             geometry.Figures.Add(figure);
             OverlayCanvas.Children.Add(new System.Windows.Shapes.Path { Fill = new SolidColorBrush(protractorFill), Data = geometry });
 
-            var figure2 = new System.Windows.Media.PathFigure { StartPoint = Pt(vertex, 90, sweepAngle) };
-            figure2.Segments.Add(new System.Windows.Media.ArcSegment
+            var figure2 = new PathFigure { StartPoint = Pt(vertex, 90, sweepAngle) };
+            figure2.Segments.Add(new ArcSegment
             {
                 Point = Pt(vertex, 90, endAngle),
                 Size = new Size(90, 90),
                 IsLargeArc = isLargeArc,
-                SweepDirection = System.Windows.Media.SweepDirection.Clockwise
+                SweepDirection = SweepDirection.Clockwise
             });
 
-            var geometry2 = new System.Windows.Media.PathGeometry();
+            var geometry2 = new PathGeometry();
             geometry2.Figures.Add(figure2);
             OverlayCanvas.Children.Add(new System.Windows.Shapes.Path
             {
