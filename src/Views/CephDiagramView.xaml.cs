@@ -85,8 +85,8 @@ namespace TorriBex.Views
             // stays 1.0 and the view is never refitted.
             ImageGrid.SizeChanged += OnImageGridSizeChanged;
             ImageHeight = bi.PixelHeight;
-            TransformContainer.Width = (double)bi.PixelWidth;
-            TransformContainer.Height = (double)bi.PixelHeight;
+            TransformContainer.Width = bi.PixelWidth;
+            TransformContainer.Height = bi.PixelHeight;
             Canvas.SetLeft(imgCeph, 0);
             Canvas.SetTop(imgCeph, 0);
         }
@@ -715,8 +715,8 @@ namespace TorriBex.Views
                 var imageVisual = new System.Windows.Controls.Image
                 {
                     Source = renderBitmap,
-                    Width = (double)BitmapWidth,
-                    Height = (double)BitmapHeight
+                    Width = BitmapWidth,
+                    Height = BitmapHeight
                 };
 
                 var container = new Grid();
