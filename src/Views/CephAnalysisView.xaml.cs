@@ -114,7 +114,7 @@ namespace TorriBex.Views
 
         private void LoadPatientImage()
         {
-            if (_patient == null || string.IsNullOrEmpty(_patient.CephImagePath) || !System.IO.File.Exists(_patient.CephImagePath))
+            if (_patient == null || string.IsNullOrEmpty(_patient.CephImagePath) || !File.Exists(_patient.CephImagePath))
             {
                 UpdateTransform();
                 return;

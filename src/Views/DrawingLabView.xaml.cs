@@ -96,7 +96,7 @@ namespace TorriBex.Views
                 // 🏥 ALWAYS show clinic header on print-friendly paper
                 panelCaseInfo.Visibility = Visibility.Visible;
                 
-                btnHideRadiograph.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 122, 204));
+                btnHideRadiograph.Background = new SolidColorBrush(Color.FromRgb(0, 122, 204));
                 btnHideRadiograph.Foreground = Brushes.White;
                 btnHideRadiograph.Content = "📄 إظهار الأشعة";
             }
@@ -108,8 +108,8 @@ namespace TorriBex.Views
                 // 🩻 Hide header over the radiograph
                 panelCaseInfo.Visibility = Visibility.Collapsed;
                 
-                btnHideRadiograph.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 47, 63));
-                btnHideRadiograph.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(162, 165, 185));
+                btnHideRadiograph.Background = new SolidColorBrush(Color.FromRgb(45, 47, 63));
+                btnHideRadiograph.Foreground = new SolidColorBrush(Color.FromRgb(162, 165, 185));
                 btnHideRadiograph.Content = "🖼 إخفاء الأشعة";
             }
         }
