@@ -14,7 +14,7 @@ using static TorriBex.Services.Model3DReportIntegrator;
 namespace TorriBex.Views;
 
 /// <summary>
-/// Cephalometric clinical report — WPF + QuestPDF pipeline ready.
+/// Cephalometric clinical report window; the PDF is built with QuestPDF.
 /// </summary>
 public partial class ReportWindow : Window
 {
