@@ -106,14 +106,14 @@ namespace TorriBex.Views
             var item = _classificationItems.FirstOrDefault(ci => ci.Key == _activeClassificationKey);
             if (item == null) return;
 
-            // ✅ البحث عن أقرب سن بشكل حسابي دقيق
+            // البحث عن أقرب سن بشكل حسابي دقيق
             string nearestTooth = FindNearestToothId(hitPoint.Value);
             
             // The point is accepted only when the nearest labelled tooth matches the landmark, so
             // labels must exist and be correct before classification means anything.
             if (IsValidToothForClassification(_activeClassificationKey, nearestTooth))
             {
-                // ✅ السماح بالتعريف في أي مكان من الفراغ بالقرب من السن المستهدف
+                // السماح بالتعريف في أي مكان من الفراغ بالقرب من السن المستهدف
                 PlaceClassificationPoint(_activeClassificationKey, hitPoint.Value);
                 item.IsPlaced = true;
                 classificationListBox.Items.Refresh();
@@ -197,7 +197,7 @@ namespace TorriBex.Views
             // دفع الموقع خارج سطح السن
             var labelPos = NudgeToothLabelOffSurface(worldPosition);
 
-            // ✅ نقطة خفيفة (كرة صغيرة)
+            // نقطة خفيفة (كرة صغيرة)
             var marker = new SphereVisual3D
             {
                 Center = worldPosition,
